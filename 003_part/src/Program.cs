@@ -1,0 +1,15 @@
+/*
+ * Builds a per-user data folder path, then runs the status-line routine over the standard streams.
+ */
+using Sic.Core.Limits;
+
+var home = System.Environment.GetFolderPath(
+    System.Environment.SpecialFolder.LocalApplicationData);
+var sicDataDir = System.IO.Path.Combine(home, "SuperIntelligentChat");
+
+// A top-level return sets the process exit code.
+return ClaudeStatusLine.Run(
+    args,
+    System.Console.OpenStandardInput(),
+    System.Console.OpenStandardOutput(),
+    sicDataDir);
