@@ -26,7 +26,7 @@ public static class FreshStart
 
     /// <summary>Whether an unsaved agent pane is started afresh: when its conversation is missing, unverified, or has no verdict.</summary>
     public static bool Replaces(SavedPane pane, ResumeVerdict? verdict) =>
-        pane.Unsaved && pane.AgentId is not "shell" && verdict is null or ResumeVerdict.Missing or ResumeVerdict.Unverified;
+        pane.Unsaved && pane.AgentId is not "shell" && verdict is null or ResumeVerdict.SourceMissing or ResumeVerdict.SessionMissing or ResumeVerdict.IdentityChanged;
 
     /// <summary>Whether starting afresh is offered for a saved agent pane: when its history is missing or it has no identity at all.</summary>
     public static bool Offered(SavedPane pane, bool historyMissing) =>

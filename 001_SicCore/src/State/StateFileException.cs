@@ -21,6 +21,9 @@ public sealed partial class StateFileException : IOException
     public long? Position { get; }
     public string? Where { get; }
 
+    private StateFileException(string filePath, string problem, long? line, long? position, string? where, Exception inner)
+        : base(problem, inner) => (FilePath, Problem, Line, Position, Where) = (filePath, problem, line, position, where);
+
     public static StateFileException FromJson(string filePath, JsonException exception)
     {
         var message = exception.Message;
