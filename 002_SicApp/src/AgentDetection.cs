@@ -96,3 +96,6 @@ internal static class AgentDetection
     internal static string SingleQuote(string text) =>
         "'" + Regex.Replace(text, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
 }
+
+/// <summary>One agent's answer from the probe: whether its command resolves, and to what.</summary>
+internal sealed record DetectedAgent(string Id, bool Available, string? Path, string? Kind, string? Definition, string? Module);

@@ -33,7 +33,7 @@ internal sealed partial class TerminalView : Grid, IAsyncDisposable
     /// Resolved once for the whole process; the constructor background, the page URL, PageTheme and
     /// the search colors all read from it.
     /// </summary>
-    private static readonly Sic.Core.Appearance.TerminalPalette Palette = Sic.Core.Appearance.ThemeCatalog.Terminal;
+    private static readonly Sic.Core.Grid.TerminalPalette Palette = Sic.Core.Appearance.ThemeCatalog.Terminal;
     // Built once from the palette and embedded in every `setAppearance` call.
     private static readonly object PageTheme =
         RendererTheme(Palette);
@@ -118,7 +118,7 @@ internal sealed partial class TerminalView : Grid, IAsyncDisposable
     private Task? _disposal;
     private volatile bool _petImages = true;
     private PaneNeighbors _neighbors;
-    private readonly KittyImagePoster _images = new(48, 8L * 1024 * 1024);
+    private readonly KittyImagePoster _images = new(48, 8 * 1024 * 1024);
 
     internal PaneNeighbors Neighbors
     {
@@ -589,7 +589,7 @@ internal sealed partial class TerminalView : Grid, IAsyncDisposable
     private static string Css(string hex) => "#" + hex.ToLowerInvariant();
 
     // The renderer's palette, one key per theme color.
-    private static object RendererTheme(Sic.Core.Appearance.TerminalPalette palette) => new
+    private static object RendererTheme(Sic.Core.Grid.TerminalPalette palette) => new
     {
         background = Css(palette.Background),
         foreground = Css(palette.Foreground),

@@ -119,7 +119,7 @@ internal sealed class FindBar : Grid
         MaxLength = 512,
     };
     private readonly TextBlock _count;
-    private readonly DispatcherQueueTimer _typing;
+    private readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _typing;
 
     /// <summary>
     /// Does nothing unless a pause is pending; otherwise it cancels the timer and raises the same
