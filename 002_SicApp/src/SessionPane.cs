@@ -572,8 +572,8 @@ internal sealed class SessionPane : Grid, IAsyncDisposable
 		find.Click += (_, _) => OpenFind();
 		_splitButton = _theme.IconButton("\uE90D", "Split this pane: a new session to its right or below it", 22, 11, chrome.HeaderInk);
 		var splitMenu = new MenuFlyout { Placement = FlyoutPlacementMode.Bottom };
-		_splitRight = SplitItem(PaneSplit.Right);
-		_splitDown = SplitItem(PaneSplit.Down);
+		_splitRight = SplitItem(PaneSplit.Columns);
+		_splitDown = SplitItem(PaneSplit.Rows);
 		var keepEven = KeepEvenItem();
 		splitMenu.Items.Add(_splitRight);
 		splitMenu.Items.Add(_splitDown);
@@ -666,7 +666,7 @@ internal sealed class SessionPane : Grid, IAsyncDisposable
 	/// </summary>
 	private MenuFlyoutItem SplitItem(PaneSplit direction)
 	{
-		var right = direction == PaneSplit.Right;
+		var right = direction == PaneSplit.Columns;
 		var item = Theme.SplitMenuItem(direction);
 		ToolTipService.SetToolTip(item,
 			right ? "A new session to the right of this pane, in the same tab" : "A new session below this pane, in the same tab");
@@ -692,8 +692,8 @@ internal sealed class SessionPane : Grid, IAsyncDisposable
 	/// </summary>
 	private void RefreshSplitItems(MenuFlyoutItem right, MenuFlyoutItem down)
 	{
-		right.IsEnabled = CanSplit && FitsSplit(PaneSplit.Right);
-		down.IsEnabled = CanSplit && FitsSplit(PaneSplit.Down);
+		right.IsEnabled = CanSplit && FitsSplit(PaneSplit.Columns);
+		down.IsEnabled = CanSplit && FitsSplit(PaneSplit.Rows);
 	}
 
 	/// <summary>
@@ -828,13 +828,13 @@ internal sealed class SessionPane : Grid, IAsyncDisposable
 			_contextFill.Width = Math.Max(2, ContextMeterWidth * Math.Clamp(used, 0, 100) / 100);
 			_contextFill.Background = reading.State switch
 			{
-				ContextState.Critical => _theme.Danger,
-				ContextState.Warning => _chrome.HeaderWarning,
+				ContextState.Near => _theme.Danger,
+				ContextState.Filling => _chrome.HeaderWarning,
 				_ => _chrome.HeaderSuccess,
 			};
 			_contextText.Text = ContextWindow.Share(reading);
-			// The share text turns bold only in the critical state.
-			_contextText.FontWeight = new FontWeight { Weight = (ushort)(reading.State == ContextState.Critical ? 700 : 400) };
+			// The share text turns bold only in the near state.
+			_contextText.FontWeight = new FontWeight { Weight = (ushort)(reading.State == ContextState.Near ? 700 : 400) };
 		}
 		else
 		{
@@ -1323,7 +1323,7 @@ internal sealed class SessionPane : Grid, IAsyncDisposable
 			_state.Text = PresenceState switch
 			{
 				PaneState.Working => "Working…",
-				PaneState.NeedsYou => "Needs you",
+				PaneState.Blocked => "Needs you",
 				_ => "Running",
 			};
 		}
@@ -1580,8 +1580,8 @@ internal sealed class SessionPane : Grid, IAsyncDisposable
 			BeginRename();
 			return Task.CompletedTask;
 		}, "F2");
-		var right = SplitItem(PaneSplit.Right);
-		var down = SplitItem(PaneSplit.Down);
+		var right = SplitItem(PaneSplit.Columns);
+		var down = SplitItem(PaneSplit.Rows);
 		RefreshSplitItems(right, down);
 		menu.Items.Add(right);
 		menu.Items.Add(down);

@@ -934,8 +934,8 @@ internal sealed class Theme
     /// <summary>A split menu entry with its glyph: the right split uses the glyph as is, the down split the same glyph turned a quarter.</summary>
     internal static MenuFlyoutItem SplitMenuItem(PaneSplit direction)
     {
-        // Any direction other than Right is treated as a split down.
-        var right = direction == PaneSplit.Right;
+        // Any direction other than Columns is treated as a split down.
+        var right = direction == PaneSplit.Columns;
         var icon = new FontIcon { Glyph = "\uE90D", FontFamily = Icons };
         if (!right)
         {
