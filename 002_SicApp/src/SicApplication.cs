@@ -182,8 +182,8 @@ internal static class Program
         // Velopack first, every time the binary starts.
         VelopackApp.Build()
             .SetAutoApplyOnStartup(false)
-            .OnAfterInstallFastCallback(_ => ExplorerMenuRegistration.TryRegisterInstalled(register: true))
-            .OnAfterUpdateFastCallback(_ => ExplorerMenuRegistration.TryRegisterInstalled(register: false))
+            .OnAfterInstallFastCallback(_ => ExplorerMenuRegistration.TryRegisterInstalled(fresh: true))
+            .OnAfterUpdateFastCallback(_ => ExplorerMenuRegistration.TryRegisterInstalled(fresh: false))
             .OnBeforeUninstallFastCallback(_ =>
             {
                 ExplorerMenuRegistration.TryUnregisterInstalled();
@@ -251,7 +251,7 @@ internal static class Program
             Microsoft.UI.Xaml.Application.Start(_ =>
             {
                 options.Trace("application-start-callback");
-                var queue = DispatcherQueue.GetForCurrentThread();
+                var queue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
                 // Await continuations in the application then resume on this dispatcher's UI
                 // thread.
                 SynchronizationContext.SetSynchronizationContext(new DispatcherQueueSynchronizationContext(queue));

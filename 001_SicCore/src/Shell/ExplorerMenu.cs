@@ -46,7 +46,7 @@ public static partial class ExplorerMenu
     public const int SeparatorAfter = 0x40;
 
     /// <summary>The key the packaged menu lives under.</summary>
-    public const string PackageKey = "Software\\Super-Intelligent-Chat\\ExplorerMenu";
+    public const string RootKey = "Software\\Super-Intelligent-Chat\\ExplorerMenu";
     /// <summary>The sparse package's display name, fixed.</summary>
     public const string PackageName = "SicTerm";
     /// <summary>The subject the package's certificate names.</summary>
@@ -120,7 +120,7 @@ public static partial class ExplorerMenu
     /// <summary>The packaged identity's menu: the title, the icon, the items and their
     /// commands under the one key.</summary>
     public static IReadOnlyList<RegistryValue> PackageEntries(
-        string executablePath, IEnumerable<MenuItem> items, string key = PackageKey, string? markIcon = null)
+        string executablePath, IEnumerable<MenuItem> items, string key = RootKey, string? markIcon = null)
     {
         var list = Checked(executablePath, items);
         // Unlike Entries, no SubCommands value is written here, and the key is not checked against
