@@ -1,0 +1,478 @@
+/*
+ * The main window's side panel: the conversation catalog kept up to date by the history indexer
+ * and listed in folding sections, the workspace folders, the saved tab groups and Resume all.
+ * Switching folder workspace parks the open workspace's tab items, terminals still running, and
+ * brings back the chosen workspace's parked items or builds its saved tabs.
+ */
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Sic.App.Controls;
+using Sic.Core.Agents;
+using Sic.Core.Appearance;
+using Sic.Core.Sessions;
+using Sic.Core.State;
+using Windows.Storage.Pickers;
+
+namespace Sic.App;
+
+internal sealed partial class MainWindow
+{
+    private ConversationCatalog? _catalog;
+    private HistoryIndexer? _indexer;
+    private readonly CreationTurns _creationTurns = new();
+    private readonly Dictionary<string, Workspace> _open = [];
+    private readonly StackPanel _sections = new() { Spacing = 2 };
+    private readonly TextBox _search = new() { PlaceholderText = "Search conversations" };
+    private readonly Grid _panel = new() { Padding = new(8), RowSpacing = 6 };
+    private SessionPane? _active;
+    private bool _indexing, _switching;
+
+    private IReadOnlyCollection<string> HiddenAgents => [.. _agents.Where(agent => !agent.IsOn).Select(agent => agent.Id)];
+
+    /// <summary>The panel at its saved width on its side of the tabs, then the first indexing.</summary>
+    private void BuildPanel(Grid body)
+    {
+        _panel.Background = _theme.Panel;
+        _panel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        _panel.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        var refresh = _theme.IconButton("\uE72C", "Read the agents' history again", 28, 12);
+        refresh.Click += (_, _) => _ = IndexAsync();
+        var resumeAll = Theme.TextButton("Resume all", "Resume every saved conversation in this workspace's tabs");
+        resumeAll.Click += async (_, _) => await ResumeAllAsync();
+        var addFolder = Theme.TextButton(FolderWizardText.Title, FolderWizardText.Intro);
+        addFolder.Click += async (_, _) => await AddFolderAsync();
+        var saveGroup = Theme.TextButton("Save tab group", "Keep this tab's panes to open again later");
+        saveGroup.Click += (_, _) => SaveTabGroup();
+        var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+        foreach (var button in new[] { refresh, resumeAll, addFolder, saveGroup }) tools.Children.Add(button);
+        var top = new StackPanel { Spacing = 6, Children = { tools, _search } };
+        _panel.Children.Add(top);
+        var scroller = new ScrollViewer { Content = _sections };
+        Grid.SetRow(scroller, 1);
+        _panel.Children.Add(scroller);
+        _search.TextChanged += (_, _) => RefreshPanel();
+        _panel.Visibility = _preferences.PanelOpen ? Visibility.Visible : Visibility.Collapsed;
+        var right = SidebarSide.IsRight(_preferences.Sidebar);
+        body.ColumnDefinitions[right ? 1 : 0].Width = new GridLength(PanelLayout.ClampWidth(_preferences.PanelWidth));
+        body.ColumnDefinitions[right ? 0 : 1].Width = new GridLength(1, GridUnitType.Star);
+        Grid.SetColumn(_panel, right ? 1 : 0);
+        Grid.SetColumn(_tabs, right ? 0 : 1);
+        body.Children.Add(_panel);
+        try
+        {
+            _catalog = new ConversationCatalog(Path.Combine(_options.DataDirectory, "catalog.db"));
+            _indexer = new HistoryIndexer(_catalog);
+        }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            Diagnostics.Log("catalog: " + error.Message);
+        }
+        RefreshPanel();
+        _ = IndexAsync();
+        foreach (var pane in _hosts.SelectMany(host => host.Panes).Where(pane => !pane.IsRunning)) ShowConversation(pane);
+    }
+
+    /// <summary>Reads the switched-on agents' history into the catalog off the window's thread, then lists it.</summary>
+    private async Task IndexAsync()
+    {
+        if (_indexer is not { } indexer || _indexing) return;
+        _indexing = true;
+        try
+        {
+            var agents = _agents.Where(agent => agent.IsOn).ToList();
+            var result = await Task.Run(() => indexer.Refresh(agents));
+            foreach (var warning in result.Warnings) Diagnostics.Log("index: " + warning);
+            Diagnostics.Log($"index: {result.Imported} imported, {result.Unchanged} unchanged, {result.Failed} failed");
+        }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            Diagnostics.Log("index: " + error);
+        }
+        finally
+        {
+            _indexing = false;
+        }
+        RefreshPanel();
+        // A new conversation that reached the history is the pane's own from now on.
+        foreach (var pane in _hosts.SelectMany(host => host.Panes))
+        {
+            if (pane.Descriptor is { Unsaved: true, SessionId: not null } saved && Verdict(saved) == ResumeVerdict.Ready) pane.UpdateIdentity(saved with { Unsaved = false });
+            else if (!pane.IsRunning) ShowConversation(pane);
+        }
+        SaveLayout();
+    }
+
+    /// <summary>Rebuilds the panel: folders, saved tab groups, then the conversations in their sections.</summary>
+    private void RefreshPanel()
+    {
+        _sections.Children.Clear();
+        var folded = SectionFolds.Clean(_preferences.FoldedSections);
+        StackPanel Section(string key, string label, int count, Action<SectionHeader>? decorate = null)
+        {
+            var header = new SectionHeader(_theme, label) { Count = count, Folded = folded.Contains(key) };
+            decorate?.Invoke(header);
+            var rows = new StackPanel { Spacing = 1, Visibility = header.Folded ? Visibility.Collapsed : Visibility.Visible };
+            header.Tapped += (_, _) =>
+            {
+                _preferences.FoldedSections = SectionFolds.With(_preferences.FoldedSections, key, !header.Folded);
+                SaveSettings();
+                RefreshPanel();
+            };
+            _sections.Children.Add(header);
+            _sections.Children.Add(rows);
+            return rows;
+        }
+
+        var folders = PinnedFolders.Clean(_preferences.Folders);
+        var folderRows = Section("folders", FolderWizardText.CardHeading, folders.Count);
+        if (folders.Count == 0) folderRows.Children.Add(_theme.Tertiary(FolderWizardText.Empty));
+        foreach (var folder in folders)
+        {
+            var mark = _preferences.FolderEmoji.GetValueOrDefault(folder);
+            var open = Row((mark is null ? "" : mark + " ") + Workspaces.Leaf(folder), folder, () => ShowWorkspace(Workspaces.IdFor(folder), folder));
+            var remove = _theme.IconButton("\uE711", "Remove this folder", 24, 10);
+            remove.Click += (_, _) => RemoveFolder(folder);
+            folderRows.Children.Add(Beside(open, remove));
+        }
+        if (_workspace.Id != Workspaces.ScratchId)
+            folderRows.Children.Add(Row(Workspaces.ScratchName, "Tabs outside the listed folders", () => ShowWorkspace(Workspaces.ScratchId, null)));
+
+        var groups = TabGroups.Clean(_preferences.TabGroups)
+            .Where(group => TabGroups.Shown(group, _preferences.AgentFilter, _preferences.ScopeFolder, HiddenAgents)).ToList();
+        if (groups.Count > 0)
+        {
+            var groupRows = Section("tab-groups", "Tab groups", groups.Count);
+            foreach (var group in groups)
+            {
+                var open = Row(TabGroups.Label(group, _preferences.ConversationNames), TabGroups.Summary(group), () => OpenTabGroup(group));
+                var remove = _theme.IconButton("\uE711", "Forget this tab group", 24, 10);
+                remove.Click += (_, _) => { _preferences.TabGroups = TabGroups.Remove(_preferences.TabGroups, group.Id); SaveSettings(); RefreshPanel(); };
+                groupRows.Children.Add(Beside(open, remove));
+            }
+        }
+
+        if (_catalog is not { } catalog) return;
+        IReadOnlyList<Conversation> found;
+        try
+        {
+            found = catalog.Search(_search.Text.Length > 4096 ? _search.Text[..4096] : _search.Text, limit: 500,
+                aliases: _preferences.ConversationNames, folderScope: _preferences.ScopeFolder, hiddenAgents: HiddenAgents);
+        }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            Diagnostics.Log("search: " + error.Message);
+            return;
+        }
+        var sections = ConversationGroups.Arrange(found, _preferences.PinnedConversations, DateTimeOffset.Now, TimeZoneInfo.Local,
+            _preferences.GroupBy, _preferences.SortBy, conversation => conversation.WorkingDirectory ?? "", folders, Theme.AgentName,
+            ranked: _search.Text.Trim().Length > 0);
+        foreach (var section in sections)
+        {
+            var key = section.Folder is { } folder ? SectionFolds.Root(folder) : section.Key;
+            var rows = Section(key, section.Label, section.Conversations.Count, header =>
+            {
+                if (section.Group == ConversationGroup.Pinned) header.Trailing.Children.Add(PinMark.Create(_theme.TextSecondary, 12));
+                if (section.Folder is { Length: > 0 } home) header.Mark = _preferences.FolderEmoji.GetValueOrDefault(home);
+            });
+            foreach (var conversation in section.Conversations)
+            {
+                var row = Row(conversation.Title, $"{Theme.AgentName(conversation.AgentId)} · {conversation.WorkingDirectory} · {conversation.UpdatedAt.LocalDateTime:g}",
+                    () => Preview(conversation));
+                var resume = _theme.IconButton("\uE768", "Resume", 24, 10);
+                resume.Click += async (_, _) => await ResumeConversationAsync(conversation);
+                rows.Children.Add(Beside(row, resume));
+            }
+        }
+    }
+
+    private Button Row(string text, string tip, Action click)
+    {
+        var button = new Button
+        {
+            Content = _theme.BodyText(text, 12), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left,
+            Background = _theme.Transparent, BorderThickness = new(0), Padding = new(6, 3, 6, 3),
+        };
+        ToolTipService.SetToolTip(button, tip);
+        button.Click += (_, _) => click();
+        return button;
+    }
+
+    private static Grid Beside(FrameworkElement main, FrameworkElement trailing)
+    {
+        var grid = new Grid { ColumnDefinitions = { new ColumnDefinition(), new ColumnDefinition { Width = GridLength.Auto } } };
+        Grid.SetColumn(trailing, 1);
+        grid.Children.Add(main);
+        grid.Children.Add(trailing);
+        return grid;
+    }
+
+    // ---- Conversations ----
+
+    /// <summary>A pane for the conversation, saved and not yet started.</summary>
+    private SavedPane PaneFor(Conversation conversation) =>
+        new(Workspaces.NewId(), conversation.AgentId, conversation.Title, conversation.WorkingDirectory ?? _workspace.Home ?? "",
+            conversation.SessionId, null, null, conversation.HistoryDirectory);
+
+    /// <summary>Shows the conversation in the active pane when it runs nothing, else in a new tab.</summary>
+    private void Preview(Conversation conversation)
+    {
+        if (_active is { IsRunning: false, Closing: false } pane && _hosts.Any(host => host.Panes.Contains(pane)))
+        {
+            pane.UpdateIdentity(PaneFor(conversation) with { Id = pane.Descriptor.Id });
+            pane.RefreshName();
+            RefreshTab(HostOf(pane));
+            SaveLayout();
+        }
+        else
+        {
+            var saved = PaneFor(conversation);
+            var host = AddTab(new SavedTab(Workspaces.NewId(), conversation.Title, [saved], Layout: PaneLayout.Leaf(saved.Id)));
+            _tabs.SelectedItem = host.Item;
+            pane = host.Panes.First();
+            _active = pane;
+            SaveLayout();
+        }
+        ShowConversation(pane);
+    }
+
+    /// <summary>The pane's conversation from the catalog, its transcript loaded behind the page.</summary>
+    private void ShowConversation(SessionPane pane)
+    {
+        var saved = pane.Descriptor;
+        if (saved.AgentId == "shell" || _catalog is not { } catalog) return;
+        var key = saved.SessionId is { } id ? TabLabels.Key(saved.AgentId, id) : null;
+        var conversation = key is null ? null : catalog.GetHeader(key);
+        pane.HistoryMissing = key is not null && conversation is null && !_indexing ? "This conversation is not in the agent's history." : null;
+        pane.ShowPreview(conversation, pane.HistoryMissing,
+            conversation is null ? null : () => Task.Run(() => catalog.GetBodyStart(key!, 200_000).Text));
+    }
+
+    /// <summary>Whether the pane's saved conversation can be resumed, from the catalog and its source on disk.</summary>
+    private ResumeVerdict? Verdict(SavedPane pane)
+    {
+        if (pane.SessionId is not { } id || _catalog is not { } catalog) return null;
+        var conversation = catalog.GetHeader(TabLabels.Key(pane.AgentId, id));
+        if (conversation is null) return ResumeVerdict.SessionMissing;
+        if (!File.Exists(conversation.SourcePath) && !Directory.Exists(conversation.SourcePath)) return ResumeVerdict.SourceMissing;
+        return PinnedFolders.Same(conversation.WorkingDirectory, pane.WorkingDirectory) ? ResumeVerdict.Ready : ResumeVerdict.IdentityChanged;
+    }
+
+    /// <summary>A conversation already open in a pane is shown there; otherwise it resumes in a new tab.</summary>
+    private async Task ResumeConversationAsync(Conversation conversation)
+    {
+        var open = _hosts.SelectMany(host => host.Panes).FirstOrDefault(pane =>
+            pane.Descriptor.AgentId == conversation.AgentId && pane.Descriptor.SessionId == conversation.SessionId);
+        if (open is null)
+        {
+            Preview(conversation);
+            open = _active!;
+        }
+        _tabs.SelectedItem = HostOf(open).Item;
+        if (!open.IsRunning) await StartPaneAsync(open, "resume from list");
+    }
+
+    /// <summary>Links a pane to a saved conversation of its agent in its folder that no other pane holds.</summary>
+    private async Task LinkAsync(SessionPane pane)
+    {
+        if (_catalog is not { } catalog) return;
+        var held = _hosts.SelectMany(host => host.Panes).Select(each => each.Descriptor.SessionId).OfType<string>().ToHashSet();
+        var candidates = catalog.Search("", pane.Descriptor.AgentId, 50,
+            folderScope: pane.Descriptor.WorkingDirectory.Length > 0 ? pane.Descriptor.WorkingDirectory : null)
+            .Where(conversation => !held.Contains(conversation.SessionId)).ToList();
+        var list = new ListView { ItemsSource = candidates.Select(conversation => $"{conversation.Title} · {conversation.UpdatedAt.LocalDateTime:g}").ToList(), SelectionMode = ListViewSelectionMode.Single };
+        var dialog = new ContentDialog
+        {
+            XamlRoot = Content.XamlRoot, Title = "Link saved conversation",
+            Content = candidates.Count > 0 ? list : new TextBlock { Text = "No saved conversation of this agent in this folder." },
+            PrimaryButtonText = "Link", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary,
+        };
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary || list.SelectedIndex < 0) return;
+        var chosen = candidates[list.SelectedIndex];
+        pane.UpdateIdentity(pane.Descriptor with { SessionId = chosen.SessionId, WorkingDirectory = chosen.WorkingDirectory ?? pane.Descriptor.WorkingDirectory, Unsaved = false });
+        pane.RefreshName();
+        RefreshTab(HostOf(pane));
+        SaveLayout();
+        if (!pane.IsRunning) ShowConversation(pane);
+    }
+
+    /// <summary>
+    /// After a new Codex conversation is launched, the rollout it writes in the pane's folder gives
+    /// the pane its session id; launches at the same place take turns so each finds its own.
+    /// </summary>
+    private async Task LearnCodexIdentityAsync(SessionPane pane, AgentDefinition agent, CreationTurn turn)
+    {
+        try
+        {
+            var launched = DateTimeOffset.UtcNow;
+            _creationTurns.Launched(turn, launched);
+            var held = _hosts.SelectMany(host => host.Panes).Select(each => each.Descriptor.SessionId).OfType<string>().ToHashSet();
+            for (var wait = TimeSpan.Zero; wait < CreationTurns.Wait && !pane.Closing; wait += TimeSpan.FromSeconds(1))
+            {
+                var created = CodexSessions.FindCreated(agent, pane.Descriptor.WorkingDirectory, launched, held);
+                if (created.Count > 0)
+                {
+                    pane.UpdateIdentity(pane.Descriptor with { SessionId = created.MinBy(rollout => rollout.StartedAt)!.SessionId, Unsaved = false });
+                    pane.RefreshName();
+                    RefreshTab(HostOf(pane));
+                    SaveLayout();
+                    return;
+                }
+                await Task.Delay(TimeSpan.FromSeconds(1));
+            }
+        }
+        finally
+        {
+            _creationTurns.End(turn);
+        }
+    }
+
+    // ---- Folders and workspaces ----
+
+    private async Task AddFolderAsync()
+    {
+        var picker = new FolderPicker { SuggestedStartLocation = PickerLocationId.ComputerFolder };
+        picker.FileTypeFilter.Add("*");
+        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+        if (await picker.PickSingleFolderAsync() is not { } picked) return;
+        var folders = PinnedFolders.Clean(_preferences.Folders);
+        if (PinnedFolders.Contains(folders, picked.Path) || folders.Count >= Workspaces.MaxWorkspaces) return;
+        _preferences.Folders = PinnedFolders.Toggle(folders, picked.Path);
+        SaveSettings();
+        Regroup();
+    }
+
+    private void RemoveFolder(string folder)
+    {
+        _preferences.Folders = PinnedFolders.Toggle(PinnedFolders.Clean(_preferences.Folders), folder);
+        _preferences.FoldedSections = SectionFolds.Prune(_preferences.FoldedSections, _preferences.Folders);
+        SaveSettings();
+        Regroup();
+    }
+
+    /// <summary>Regathers every workspace's tabs under the folders now listed and shows where the open tab went.</summary>
+    private void Regroup()
+    {
+        SaveLayout();
+        (_workspaces, var selected) = Workspaces.Regroup(_workspaces, _workspace.Id, _preferences.Folders ?? []);
+        var home = _workspaces.First(workspace => workspace.Id == selected);
+        ShowWorkspace(home.Id, home.Home, force: true);
+    }
+
+    /// <summary>Parks the open workspace's tab items and shows the chosen one's, starting none that ran before.</summary>
+    private void ShowWorkspace(string id, string? home, bool force = false)
+    {
+        if (id == _workspace.Id && !force) return;
+        SaveLayout();
+        _switching = true;
+        _workspace.Parked.Clear();
+        _workspace.Parked.AddRange(_tabs.TabItems.OfType<TabViewItem>());
+        _open[_workspace.Id] = _workspace;
+        _tabs.TabItems.Clear();
+        var target = _workspaces.FirstOrDefault(workspace => workspace.Id == id);
+        if (target is null)
+        {
+            target = new SavedWorkspace(id, [], null, home, null);
+            _workspaces.Add(target);
+        }
+        var parked = _open.Values.SelectMany(workspace => workspace.Parked).ToList();
+        _workspace = new Workspace { Id = target.Id, Home = target.Home, SelectedTabId = target.SelectedTabId };
+        foreach (var tab in target.Tabs)
+        {
+            if (parked.FirstOrDefault(item => ((TabHost)item.Tag).Saved.Id == tab.Id) is { } item)
+            {
+                foreach (var workspace in _open.Values) workspace.Parked.Remove(item);
+                _tabs.TabItems.Add(item);
+            }
+            else AddTab(tab);
+        }
+        _switching = false;
+        if (_tabs.TabItems.Count == 0) AddNewTab(target.Home ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+        var hosts = _tabs.TabItems.OfType<TabViewItem>().Select(item => (TabHost)item.Tag).ToList();
+        _tabs.SelectedItem = (hosts.FirstOrDefault(host => host.Saved.Id == target.SelectedTabId) ?? hosts[0]).Item;
+        SaveLayout();
+        RefreshPanel();
+    }
+
+    // ---- Tab groups ----
+
+    private void SaveTabGroup()
+    {
+        if (Selected is not { } host) return;
+        if (!TabGroups.IsGroup(host.Saved))
+        {
+            ShowNotice("A tab group keeps a tab of two panes or more; split this tab first.");
+            return;
+        }
+        _preferences.TabGroups = TabGroups.Put(TabGroups.Clean(_preferences.TabGroups), host.Saved);
+        SaveSettings();
+        RefreshPanel();
+    }
+
+    /// <summary>An open group is selected; otherwise its panes open as a new tab.</summary>
+    private void OpenTabGroup(SavedTab group)
+    {
+        if (_tabs.TabItems.OfType<TabViewItem>().FirstOrDefault(item => ((TabHost)item.Tag).Saved.Id == group.Id) is { } open)
+        {
+            _tabs.SelectedItem = open;
+            return;
+        }
+        var host = AddTab(group);
+        _tabs.SelectedItem = host.Item;
+        foreach (var pane in host.Panes.Where(pane => pane.Descriptor.AgentId == "shell")) _ = StartPaneAsync(pane, "tab group");
+        foreach (var pane in host.Panes.Where(pane => pane.Descriptor.AgentId != "shell")) ShowConversation(pane);
+        SaveLayout();
+    }
+
+    // ---- Resume all ----
+
+    /// <summary>Every open tab's saved agent panes that are not running, as steps per tab, with what is left out counted.</summary>
+    private ResumeAllPlan PlanResumeAll(IReadOnlyList<TabHost> hosts)
+    {
+        var steps = new List<ResumeAllStep>();
+        int running = 0, unlinked = 0, off = 0;
+        for (var tab = 0; tab < hosts.Count; tab++)
+        {
+            var panes = new List<int>();
+            var list = hosts[tab].Panes.ToList();
+            for (var index = 0; index < list.Count; index++)
+            {
+                var saved = list[index].Descriptor;
+                if (saved.AgentId == "shell") continue;
+                if (list[index].IsRunning) running++;
+                else if (!_agents.Any(agent => agent.Id == saved.AgentId && agent.IsOn)) off++;
+                else if (saved.SessionId is null || saved.Unsaved) unlinked++;
+                else panes.Add(index);
+            }
+            if (panes.Count > 0) steps.Add(new ResumeAllStep(tab, panes));
+        }
+        var leftOver = _open.Values.Where(workspace => workspace.Id != _workspace.Id).SelectMany(workspace => workspace.Parked)
+            .Sum(item => ((TabHost)item.Tag).Panes.Count(pane => pane.Descriptor.AgentId != "shell" && !pane.IsRunning));
+        return new ResumeAllPlan(steps, running, unlinked, leftOver, off);
+    }
+
+    private async Task ResumeAllAsync()
+    {
+        var hosts = _tabs.TabItems.OfType<TabViewItem>().Select(item => (TabHost)item.Tag).ToList();
+        var plan = PlanResumeAll(hosts);
+        var failures = new List<string>();
+        var started = 0;
+        foreach (var step in plan.Steps)
+        {
+            if (_exiting) break;
+            var panes = hosts[step.Tab].Panes.ToList();
+            foreach (var index in step.Panes)
+            {
+                if (await StartPaneAsync(panes[index], "resume all")) started++;
+                else failures.Add(panes[index].NameText);
+            }
+        }
+        var result = new ResumeAllResult(plan.Requested, started, failures, plan.Running, plan.Unlinked, plan.LeftOver, _exiting, plan.AgentOff);
+        Diagnostics.Log($"resume all: {result}");
+        ShowNotice($"Resumed {result.Started} of {result.Requested}" +
+            (result.Failures.Count > 0 ? "; did not start: " + string.Join(", ", result.Failures) : "") +
+            (result.Running > 0 ? $"; {result.Running} already running" : "") +
+            (result.Unlinked > 0 ? $"; {result.Unlinked} without a saved conversation" : "") +
+            (result.AgentOff > 0 ? $"; {result.AgentOff} with the agent off" : "") +
+            (result.LeftOver > 0 ? $"; {result.LeftOver} in other workspaces" : "") + (result.Stopped ? "; stopped" : "") + ".");
+    }
+}
