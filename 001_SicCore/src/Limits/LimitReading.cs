@@ -43,6 +43,26 @@ public static class UsageLimits
         return new LimitWindow(Math.Clamp(percent, 0d, 100d), resets);
     }
 
+    /// <summary>The session window's length; the weekly one is seven days.</summary>
+    public static readonly TimeSpan SessionLength = TimeSpan.FromHours(5), WeeklyLength = TimeSpan.FromDays(7);
+
+    /// <summary>The share from which a window counts as near its limit.</summary>
+    public const double NearPercent = 90;
+
+    /// <summary>
+    /// How a window stands: Reached at 100%, Near from <see cref="NearPercent"/>, Ahead when more
+    /// is used than the share of the window's time that has passed, else OnPace; Unknown without a window.
+    /// </summary>
+    public static LimitState State(LimitWindow? window, TimeSpan length, DateTimeOffset now)
+    {
+        if (window is null) return LimitState.Unknown;
+        if (window.UsedPercent >= 100) return LimitState.Reached;
+        if (window.UsedPercent >= NearPercent) return LimitState.Near;
+        if (window.ResetsAt is not { } resets) return LimitState.OnPace;
+        var passed = Math.Clamp(1 - (resets - now) / length, 0, 1);
+        return window.UsedPercent > passed * 100 ? LimitState.Ahead : LimitState.OnPace;
+    }
+
     public static string Serialize(LimitReading reading) => JsonSerializer.Serialize(reading);
 
     /// <summary>Blank text and malformed JSON both give null.</summary>

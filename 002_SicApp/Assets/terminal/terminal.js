@@ -99,6 +99,7 @@
     else if (ctrl && shift && key === 'w') name = 'close-pane';
     else if (ctrl && shift && key === 'd') name = 'split';
     else if (ctrl && shift && key === 'z') name = 'zoom';
+    else if (ctrl && shift && key === 'j') name = 'next-wanted';
     else if (ctrl && key === 'tab') name = shift ? 'previous-tab' : 'next-tab';
     if (!name) return true;
     event.preventDefault();
