@@ -30,6 +30,9 @@ internal static class ExplorerMenuRegistration
     /// Mode is the registration actually written; PackageProblem holds the failed package attempt's
     /// exception message and is null when package mode succeeded or was never tried.
     /// </summary>
+    /// <summary>Set by --without-identity: the classic menu is written even where the package could be.</summary>
+    internal static bool WithoutIdentity { get; set; }
+
     internal sealed record Result(
         ExplorerMenuMode   Mode,
         string? PackageProblem);
@@ -40,7 +43,7 @@ internal static class ExplorerMenuRegistration
     /// </summary>
     internal static bool PackageAvailable(string executablePath)
     {
-        if (RuntimeInformation.OSArchitecture != Architecture.X64) return false;
+        if (WithoutIdentity || RuntimeInformation.OSArchitecture != Architecture.X64) return false;
         var directory = Path.GetDirectoryName(executablePath)!;
         return File.Exists(Path.Combine(directory, "SicTerm.Identity.msix")) &&
                File.Exists(Path.Combine(directory, "SicExplorerCommand.dll"));

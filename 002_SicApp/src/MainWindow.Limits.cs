@@ -145,8 +145,15 @@ internal sealed partial class MainWindow
         if (!_preferences.ReadyChime || !ReadyChime.MayRing(_lastRing, now)) return;
         var choice = _preferences.FolderSound.GetValueOrDefault(pane.Descriptor.WorkingDirectory) ?? _preferences.Sound;
         if (Sound.SameId(choice, "none")) return;
-        var recipe = SoundRecipes.All.FirstOrDefault(each => Sound.SameId(each.Id, choice)) ?? SoundRecipes.Chime;
         _lastRing = now;
+        PlaySound(choice);
+    }
+
+    /// <summary>Plays the sound the id names, the chime when it names none; "none" stays silent.</summary>
+    internal void PlaySound(string id)
+    {
+        if (Sound.SameId(id, "none")) return;
+        var recipe = SoundRecipes.All.FirstOrDefault(each => Sound.SameId(each.Id, id)) ?? SoundRecipes.Chime;
         var image = recipe == SoundRecipes.Chime ? ReadyChime.Render() : SoundRecipes.Render(recipe);
         // The image must stay put while the sound plays; the previous one is released.
         var previous = _playing;

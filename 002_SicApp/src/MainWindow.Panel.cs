@@ -30,7 +30,7 @@ internal sealed partial class MainWindow
     private IReadOnlyCollection<string> HiddenAgents => [.. _agents.Where(agent => !agent.IsOn).Select(agent => agent.Id)];
 
     /// <summary>The panel at its saved width on its side of the tabs, then the first indexing.</summary>
-    private void BuildPanel(Grid body)
+    private void BuildPanel()
     {
         _panel.Background = _theme.Panel;
         _panel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -51,13 +51,11 @@ internal sealed partial class MainWindow
         Grid.SetRow(scroller, 1);
         _panel.Children.Add(scroller);
         _search.TextChanged += (_, _) => RefreshPanel();
-        _panel.Visibility = _preferences.PanelOpen ? Visibility.Visible : Visibility.Collapsed;
-        var right = SidebarSide.IsRight(_preferences.Sidebar);
-        body.ColumnDefinitions[right ? 1 : 0].Width = new GridLength(PanelLayout.ClampWidth(_preferences.PanelWidth));
-        body.ColumnDefinitions[right ? 0 : 1].Width = new GridLength(1, GridUnitType.Star);
-        Grid.SetColumn(_panel, right ? 1 : 0);
-        Grid.SetColumn(_tabs, right ? 0 : 1);
-        body.Children.Add(_panel);
+        var settings = _theme.IconButton("\uE713", "Settings", 28, 12);
+        settings.Click += (_, _) => OpenSettings();
+        tools.Children.Add(settings);
+        _body.Children.Add(_panel);
+        PlacePanel();
         try
         {
             _catalog = new ConversationCatalog(Path.Combine(_options.DataDirectory, "catalog.db"));
@@ -70,6 +68,18 @@ internal sealed partial class MainWindow
         RefreshPanel();
         _ = IndexAsync();
         foreach (var pane in _hosts.SelectMany(host => host.Panes).Where(pane => !pane.IsRunning)) ShowConversation(pane);
+    }
+
+    /// <summary>The panel at its width on the side the settings name, or hidden.</summary>
+    private void PlacePanel()
+    {
+        _panel.Visibility = _preferences.PanelOpen ? Visibility.Visible : Visibility.Collapsed;
+        var right = SidebarSide.IsRight(_preferences.Sidebar);
+        var width = _preferences.PanelOpen ? PanelLayout.ClampWidth(_preferences.PanelWidth, _body.ActualWidth > 0 ? _body.ActualWidth : double.PositiveInfinity) : 0;
+        _body.ColumnDefinitions[right ? 1 : 0].Width = new GridLength(width);
+        _body.ColumnDefinitions[right ? 0 : 1].Width = new GridLength(1, GridUnitType.Star);
+        Grid.SetColumn(_panel, right ? 1 : 0);
+        Grid.SetColumn(_main, right ? 0 : 1);
     }
 
     /// <summary>Reads the switched-on agents' history into the catalog off the window's thread, then lists it.</summary>

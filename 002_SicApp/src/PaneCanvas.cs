@@ -6,6 +6,7 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Sic.App.Controls;
+using Sic.Core.Appearance;
 using Sic.Core.State;
 using Windows.Foundation;
 
@@ -37,6 +38,14 @@ internal sealed class PaneCanvas : Panel
         set { _zoomed = value; InvalidateMeasure(); }
     }
     private string? _zoomed;
+
+    /// <summary>How much of the tab a zoomed pane fills while the others stay behind it (PaneZoom).</summary>
+    internal int ZoomPercent
+    {
+        get => _zoomPercent;
+        set { _zoomPercent = value; InvalidateMeasure(); }
+    }
+    private int _zoomPercent = PaneZoom.DefaultPercent;
 
     /// <summary>The panes, by their saved id.</summary>
     internal IEnumerable<SessionPane> Panes => Children.OfType<SessionPane>();
@@ -73,10 +82,13 @@ internal sealed class PaneCanvas : Panel
         var hidden = new PaneRect(0, 0, 0, 0);
         if (child is SessionPane pane)
         {
-            if (_zoomed is not null) return pane.Descriptor.Id == _zoomed ? new PaneRect(0, 0, width, height) : hidden;
-            return RectOf(pane.Descriptor.Id) ?? hidden;
+            if (_zoomed is null) return RectOf(pane.Descriptor.Id) ?? hidden;
+            var card = PaneZoom.ShowsCard(Panes.Count());
+            Canvas.SetZIndex(pane, pane.Descriptor.Id == _zoomed ? 1 : 0);
+            if (pane.Descriptor.Id == _zoomed) return card ? PaneZoom.Card(new PaneRect(0, 0, width, height), _zoomPercent) : new PaneRect(0, 0, width, height);
+            return card ? RectOf(pane.Descriptor.Id) ?? hidden : hidden;
         }
-        if (_zoomed is null && child is PaneSplitter splitter && _splitters.FirstOrDefault(item => item.Value == splitter).Key is { } path)
+        if ((_zoomed is null || PaneZoom.ShowsCard(Panes.Count())) && child is PaneSplitter splitter && _splitters.FirstOrDefault(item => item.Value == splitter).Key is { } path)
             return _arrangement?.Dividers.FirstOrDefault(divider => divider.Path == path)?.Rect ?? hidden;
         return hidden;
     }

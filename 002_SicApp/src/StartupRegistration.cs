@@ -9,6 +9,25 @@ namespace Sic.App;
 
 internal static class StartupRegistration
 {
+    /// <summary>Whether Windows starts this executable at sign-in: the entry is ours and Task Manager has not switched it off.</summary>
+    internal static bool IsOn()
+    {
+        using var run = Registry.CurrentUser.OpenSubKey(RunAtStartup.RunKey);
+        using var approved = Registry.CurrentUser.OpenSubKey(RunAtStartup.ApprovedKey);
+        return Environment.ProcessPath is { } executable
+            && RunAtStartup.IsOn(run?.GetValue(RunAtStartup.ValueName) as string, approved?.GetValue(RunAtStartup.ValueName) as byte[], executable);
+    }
+
+    /// <summary>Writes or removes the entry; switching on also clears a Task Manager switch-off.</summary>
+    internal static void Set(bool on)
+    {
+        using var run = Registry.CurrentUser.CreateSubKey(RunAtStartup.RunKey);
+        using var approved = Registry.CurrentUser.OpenSubKey(RunAtStartup.ApprovedKey, writable: true);
+        approved?.DeleteValue(RunAtStartup.ValueName, throwOnMissingValue: false);
+        if (on) run.SetValue(RunAtStartup.ValueName, RunAtStartup.Command(Environment.ProcessPath!));
+        else run.DeleteValue(RunAtStartup.ValueName, throwOnMissingValue: false);
+    }
+
     /// <summary>Removes the Run entry and its Task Manager flag when they start this executable;
     /// best effort, so an uninstall goes on whatever the registry says.</summary>
     internal static void TryRemoveInstalled()
