@@ -9,6 +9,7 @@
 using System.Runtime.InteropServices.WindowsRuntime;
 using Sic.Core;
 using Sic.Core.Agents;
+using Sic.Core.Shell;
 using Windows.Graphics.Imaging;
 using Windows.Storage;
 using Windows.Storage.FileProperties;
@@ -197,6 +198,33 @@ sealed class AgentIconCache(string directory)
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return null; }
     }
+    /// <summary>Writes the menu library the Explorer menu shows the agents' icons from: one icon per
+    /// agent with a cached frame, at every menu size on its plate, and the index naming the library
+    /// and each agent's icon. Older libraries go when nothing holds them. False when it is current.</summary>
+    internal async Task<bool> UpdateMenuLibraryAsync(IEnumerable<string> ids)
+    {
+        var groups = new List<IconGroup>();
+        var lines = new List<string>();
+        foreach (var id in ids)
+        {
+            if (FramePath(id, 48) is not { } cached) continue;
+            var images = new List<IconImage>();
+            foreach (var size in MenuFrames) images.Add(new IconImage(size, await MenuFrameAsync(cached, size, CachedSource(id)?.Plate)));
+            groups.Add(new IconGroup(groups.Count + 1, images));
+            lines.Add($"{id}={groups.Count}");
+        }
+        if (groups.Count == 0) return false;
+        var library = IconLibrary.Build(groups);
+        var name = IconLibrary.FileName(library);
+        var index = Path.Combine(directory, MenuIndexFile);
+        if (File.Exists(index) && File.ReadAllLines(index).SequenceEqual(lines.Prepend(name)) && File.Exists(Path.Combine(directory, name))) return false;
+        await File.WriteAllBytesAsync(Path.Combine(directory, name), library);
+        await File.WriteAllLinesAsync(index, lines.Prepend(name));
+        foreach (var old in Directory.EnumerateFiles(directory, MenuLibraryPattern).Where(path => Path.GetFileName(path) != name))
+            try { File.Delete(old); } catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+        return true;
+    }
+
     private static async Task<byte[]> MenuFrameAsync(string cached, int size, string? plate)
     {
         // Example: size 32 on a plate draws the glyph at round(24.32) = 24px; with no plate it
