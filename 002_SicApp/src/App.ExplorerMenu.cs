@@ -39,7 +39,7 @@ internal static class ExplorerMenuRegistration
 
     /// <summary>
     /// Every non-x64 OS takes the classic route, as does an install missing either file beside the
-    /// executable.
+    /// executable, and a start with --without-identity.
     /// </summary>
     internal static bool PackageAvailable(string executablePath)
     {
