@@ -235,6 +235,7 @@ internal sealed partial class MainWindow
         }
         else
         {
+            if (!RoomForTab()) return;
             var saved = PaneFor(conversation);
             var host = AddTab(new SavedTab(Workspaces.NewId(), conversation.Title, [saved], Layout: PaneLayout.Leaf(saved.Id)));
             _tabs.SelectedItem = host.Item;
@@ -249,7 +250,11 @@ internal sealed partial class MainWindow
     private void ShowConversation(SessionPane pane)
     {
         var saved = pane.Descriptor;
-        if (saved.AgentId == "shell" || _catalog is not { } catalog) return;
+        if (saved.AgentId == "shell" || _catalog is not { } catalog)
+        {
+            pane.ShowPreview(null);
+            return;
+        }
         var key = saved.SessionId is { } id ? TabLabels.Key(saved.AgentId, id) : null;
         var conversation = key is null ? null : catalog.GetHeader(key);
         pane.HistoryMissing = key is not null && conversation is null && !_indexing ? "This conversation is not in the agent's history." : null;
@@ -275,7 +280,8 @@ internal sealed partial class MainWindow
         if (open is null)
         {
             Preview(conversation);
-            open = _active!;
+            if (_active?.Descriptor.SessionId != conversation.SessionId) return;
+            open = _active;
         }
         _tabs.SelectedItem = HostOf(open).Item;
         if (!open.IsRunning) await StartPaneAsync(open, "resume from list");
@@ -426,6 +432,7 @@ internal sealed partial class MainWindow
             _tabs.SelectedItem = open;
             return;
         }
+        if (!RoomForTab()) return;
         var host = AddTab(group);
         _tabs.SelectedItem = host.Item;
         foreach (var pane in host.Panes.Where(pane => pane.Descriptor.AgentId == "shell")) _ = StartPaneAsync(pane, "tab group");

@@ -15,11 +15,31 @@ namespace Sic.App;
 internal sealed class PaneCanvas : Panel
 {
     private readonly Theme _theme;
-    private readonly Dictionary<string, PaneSplitter> _splitters = [];
+    private readonly Dictionary<(string Path, PaneSplit Direction), PaneSplitter> _splitters = [];
+    private readonly Border _dropHint = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed, Opacity = 0.35 };
     private PaneArrangement? _arrangement;
     private PaneNode? _layout;
 
-    internal PaneCanvas(Theme theme) => _theme = theme;
+    internal PaneCanvas(Theme theme)
+    {
+        _theme = theme;
+        _dropHint.Background = theme.Accent;
+        Canvas.SetZIndex(_dropHint, 2);
+        Children.Add(_dropHint);
+    }
+
+    /// <summary>Where a dragged pane would land, shown over the panes; null hides it.</summary>
+    internal PaneRect? DropHint
+    {
+        get => _dropHintRect;
+        set
+        {
+            _dropHintRect = value;
+            _dropHint.Visibility = value is null ? Visibility.Collapsed : Visibility.Visible;
+            InvalidateArrange();
+        }
+    }
+    private PaneRect? _dropHintRect;
 
     /// <summary>Raised when a divider drag ends, with the tree holding the new ratio.</summary>
     internal event Action<PaneNode>? LayoutChanged;
@@ -88,7 +108,9 @@ internal sealed class PaneCanvas : Panel
             if (pane.Descriptor.Id == _zoomed) return card ? PaneZoom.Card(new PaneRect(0, 0, width, height), _zoomPercent) : new PaneRect(0, 0, width, height);
             return card ? RectOf(pane.Descriptor.Id) ?? hidden : hidden;
         }
-        if ((_zoomed is null || PaneZoom.ShowsCard(Panes.Count())) && child is PaneSplitter splitter && _splitters.FirstOrDefault(item => item.Value == splitter).Key is { } path)
+        if (child == _dropHint) return _dropHintRect ?? hidden;
+        if ((_zoomed is null || PaneZoom.ShowsCard(Panes.Count())) && child is PaneSplitter splitter
+            && _splitters.Where(item => item.Value == splitter).Select(item => item.Key.Path).FirstOrDefault() is { } path)
             return _arrangement?.Dividers.FirstOrDefault(divider => divider.Path == path)?.Rect ?? hidden;
         return hidden;
     }
@@ -97,12 +119,12 @@ internal sealed class PaneCanvas : Panel
     private void SyncSplitters()
     {
         var dividers = _arrangement?.Dividers ?? [];
-        foreach (var path in _splitters.Keys.Where(path => dividers.All(divider => divider.Path != path)).ToList())
+        foreach (var key in _splitters.Keys.Where(key => dividers.All(divider => (divider.Path, divider.Direction) != key)).ToList())
         {
-            Children.Remove(_splitters[path]);
-            _splitters.Remove(path);
+            Children.Remove(_splitters[key]);
+            _splitters.Remove(key);
         }
-        foreach (var divider in dividers.Where(divider => !_splitters.ContainsKey(divider.Path)))
+        foreach (var divider in dividers.Where(divider => !_splitters.ContainsKey((divider.Path, divider.Direction))))
         {
             var path = divider.Path;
             var splitter = new PaneSplitter(divider.Direction == PaneSplit.Rows,
@@ -113,7 +135,7 @@ internal sealed class PaneCanvas : Panel
                     Layout = PaneLayout.WithRatio(_layout, path, before / current.Room);
                 }, _theme);
             splitter.Released += () => { if (_layout is not null) LayoutChanged?.Invoke(_layout); };
-            _splitters[path] = splitter;
+            _splitters[(path, divider.Direction)] = splitter;
             Children.Add(splitter);
         }
     }

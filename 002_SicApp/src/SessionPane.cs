@@ -1738,6 +1738,9 @@ internal sealed class SessionPane : Grid, IAsyncDisposable
 		return exited;
 	}
 
+	/// <summary>A word for the header's status, such as why a start waits; the status stays.</summary>
+	internal void ShowStatusText(string text) => SetStatus(Status, text);
+
 	/// <summary>
 	/// Every call raises StatusChanged, even when status and text are unchanged.
 	/// </summary>

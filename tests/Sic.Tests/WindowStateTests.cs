@@ -74,4 +74,37 @@ public class WindowStateTests
         Assert.Contains("'resume' '0199a213-81c0-7800-8aa1-bbab2a035a53' '--cd'", script);
         Assert.Throws<ArgumentException>(() => AgentLaunchBuilder.Build("pwsh.exe", codex, @"C:\work", resumeId: "--last"));
     }
+
+    [Fact]
+    public void TheSplitShortcutSplitsTheLargestPaneAlongTheAxisThatFits()
+    {
+        var tree = PaneLayout.SplitNode(PaneSplit.Columns, 0.7, PaneLayout.Leaf("a"), PaneLayout.Leaf("b"));
+        var largest = PaneLayout.Largest(PaneLayout.Arrange(tree, 1000, 600, 8));
+        Assert.Equal("a", largest.Pane);
+        Assert.Equal(PaneSplit.Columns, PaneLayout.SplitThatFits(largest.Rect.Width, largest.Rect.Height, 8));
+        Assert.Equal(PaneSplit.Rows, PaneLayout.SplitThatFits(300, 260, 8));
+        Assert.Null(PaneLayout.SplitThatFits(200, 200, 8));
+    }
+
+    [Fact]
+    public void ADroppedPaneLandsOnTheHalfNearestThePointer()
+    {
+        var rect = new PaneRect(100, 0, 300, 200);
+        Assert.Equal(PaneDirection.Right, PaneLayout.DropSide(rect, 390, 100));
+        Assert.Equal(new PaneRect(252, 0, 148, 200), PaneLayout.DropArea(rect, PaneDirection.Right, 4));
+        Assert.Equal(new PaneRect(100, 0, 300, 98), PaneLayout.DropArea(rect, PaneDirection.Up, 4));
+    }
+
+    [Fact]
+    public void DigitKeysPickATabAndALayoutPastTheTabLimitIsRefused()
+    {
+        Assert.Equal(2, Workspaces.IndexForDigit(5, 3));
+        Assert.Equal(6, Workspaces.IndexForDigit(9, 7));
+        Assert.Equal(-1, Workspaces.IndexForDigit(1, 0));
+
+        var tabs = Enumerable.Range(0, Workspaces.MaxTabs + 1).Select(index => new SavedTab("t" + index, "t", [Pane("p" + index, @"C:\work")])).ToList();
+        var layout = new WorkspaceLayout { Workspaces = [new SavedWorkspace("w", tabs, null, null, null)] };
+        var error = Assert.Throws<InvalidDataException>(() => Workspaces.Read(layout));
+        Assert.Contains("has not been changed", error.Message);
+    }
 }

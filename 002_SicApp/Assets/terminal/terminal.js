@@ -89,7 +89,7 @@
   term.attachCustomKeyEventHandler(event => {
     if (event.type !== 'keydown') return true;
     gesture();
-    const ctrl = event.ctrlKey, shift = event.shiftKey, key = event.key.toLowerCase();
+    const ctrl = event.ctrlKey, shift = event.shiftKey, alt = event.altKey, key = event.key.toLowerCase(), code = event.code || '';
     let name = null, text;
     if (ctrl && shift && key === 'c' || ctrl && !shift && key === 'c' && term.hasSelection()) { name = 'copy'; text = term.getSelection(); }
     else if (ctrl && shift && key === 'v') name = 'paste';
@@ -101,6 +101,12 @@
     else if (ctrl && shift && key === 'z') name = 'zoom';
     else if (ctrl && shift && key === 'j') name = 'next-wanted';
     else if (ctrl && key === 'tab') name = shift ? 'previous-tab' : 'next-tab';
+    else if (ctrl && shift && key === 'e') name = 'open-folder';
+    else if (!ctrl && !alt && !shift && key === 'f2') name = 'rename';
+    else if (alt && shift && (code === 'Equal' || code === 'NumpadAdd')) name = 'split-right';
+    else if (alt && shift && (code === 'Minus' || code === 'NumpadSubtract')) name = 'split-down';
+    else if (ctrl && key === 'f4') name = 'close-tab';
+    else if (ctrl && !shift && !alt && /^Digit[1-9]$/.test(code)) name = 'tab-' + code.slice(5);
     if (!name) return true;
     event.preventDefault();
     post(text === undefined ? { type: 'shortcut', name } : { type: 'shortcut', name, text });
