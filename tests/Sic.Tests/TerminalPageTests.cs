@@ -45,4 +45,16 @@ public class TerminalPageTests
         Assert.Equal(output, Encoding.ASCII.GetString(splitter.Split(Encoding.ASCII.GetBytes(output), commands)));
         Assert.Empty(commands);
     }
+
+    [Fact]
+    public void ThePageGetsItsOptionsInRangeAndADroppedPathQuoted()
+    {
+        Assert.Equal(("block", "bar"), (TerminalOptions.NormalizeCursorStyle(" Block "), TerminalOptions.NormalizeCursorStyle("beam")));
+        Assert.Equal((0, TerminalOptions.MaxScrollback), (TerminalOptions.ClampScrollback(-5), TerminalOptions.ClampScrollback(int.MaxValue)));
+
+        var path = Path.Combine(Path.GetTempPath(), "a b");
+        Assert.Equal(PathPaste.Quote(path), PathPaste.FromText("\"" + path + "\"\n", _ => true));
+        Assert.Equal("sic-drop", PathPaste.FromText("sic-drop", _ => true));
+        Assert.Equal(path, PathPaste.FromText(path, _ => false));
+    }
 }
