@@ -716,8 +716,13 @@ internal sealed partial class TerminalView : Grid, IAsyncDisposable
     internal async Task RenderAsync(string text)
     {
         // Serializing the text produces a quoted, escaped JSON string, which is also a valid
-        // JavaScript string literal.
-        await ScriptAsync("window.sic.render(" + JsonSerializer.Serialize(text) + ")");
+        // JavaScript string literal. The page's render resolves once the text is drawn, and only
+        // the DevTools protocol's evaluate waits for that.
+        await WaitForPageAsync();
+        await _webView.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate", JsonSerializer.Serialize(new
+        {
+            expression = "window.sic.render(" + JsonSerializer.Serialize(text) + ")", awaitPromise = true,
+        }));
     }
 
     /// <summary>

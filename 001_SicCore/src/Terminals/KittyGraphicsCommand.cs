@@ -27,6 +27,14 @@ public sealed class KittyGraphicsCommand(System.Collections.Generic.IReadOnlyDic
 
     public int Rows => Number('r');
 
+    /// <summary>The payload's format: 100 a PNG, 24 RGB or 32 RGBA pixels (the default).</summary>
+    public int Format => Number('f') is 24 or 100 ? Number('f') : 32;
+
+    /// <summary>The picture's size in pixels, as raw pixels need it; 0 when not given.</summary>
+    public int PixelWidth => Number('s');
+
+    public int PixelHeight => Number('v');
+
     /// <summary>The id a delete names; 0, every image, for a delete that is not by id.</summary>
     public uint DeletedId => Key('d') is "i" or "I" ? ImageId : 0;
 
@@ -38,10 +46,10 @@ public sealed class KittyGraphicsCommand(System.Collections.Generic.IReadOnlyDic
 /// <summary>The JSON messages the terminal page takes for images.</summary>
 internal static class KittyPageMessages
 {
-    public static string Image(uint id, int columns, int rows, byte[] payload, long key, bool resend) =>
+    public static string Image(uint id, int columns, int rows, byte[] payload, long key, bool resend, int format, int width, int height) =>
         System.Text.Json.JsonSerializer.Serialize(new
         {
-            type = "kitty-image", id, columns, rows, key, resend,
+            type = "kitty-image", id, columns, rows, key, resend, format, width, height,
             data = System.Text.Encoding.ASCII.GetString(payload),
         });
 

@@ -103,7 +103,7 @@ public sealed class KittyImagePoster
                     // null.
                     if (payload.Length <= _byteLimit && _capacity > 0)
                     {
-                        _remembered.Add(new Remembered(key, id, columns, rows, contentHash, payload));
+                        _remembered.Add(new Remembered(key, id, columns, rows, contentHash, payload, command.Format, command.PixelWidth, command.PixelHeight));
                         _bytes += payload.Length;
                         // The new entry fits the byte limit and capacity is at least 1, so it
                         // always survives this loop. Example: with 7 MiB stored and the 8 MiB
@@ -115,7 +115,7 @@ public sealed class KittyImagePoster
                             _remembered.RemoveAt(0);
                         }
                     }
-                    return KittyPageMessages.Image(id, columns, rows, payload, key, false);
+                    return KittyPageMessages.Image(id, columns, rows, payload, key, false, command.Format, command.PixelWidth, command.PixelHeight);
                 }
             // A delete carrying id 0 empties the whole table, because Forget reads 0 as every id.
             case KittyPageAction.Delete:
@@ -143,7 +143,7 @@ public sealed class KittyImagePoster
         return entry is null
             ? null
             : KittyPageMessages.Image(entry.Id, entry.Columns, entry.Rows,
-                entry.Payload, entry.Key, true);
+                entry.Payload, entry.Key, true, entry.Format, entry.Width, entry.Height);
     }
 
     /// <summary>
@@ -168,5 +168,5 @@ public sealed class KittyImagePoster
     /// Key is the opaque value the frontend echoes back. Hash stores the content hash so lookups
     /// never rehash stored payloads.
     /// </summary>
-    private sealed record Remembered(long Key, uint Id, int Columns, int Rows, int Hash, byte[] Payload);
+    private sealed record Remembered(long Key, uint Id, int Columns, int Rows, int Hash, byte[] Payload, int Format, int Width, int Height);
 }

@@ -11,22 +11,30 @@
 (() => {
   const host = window.chrome && window.chrome.webview;
   const post = message => { if (host) host.postMessage(message); };
-  const term = new Terminal({
-    allowProposedApi: true, scrollback: 10000, cursorStyle: 'bar', cursorInactiveStyle: 'outline',
-    fontFamily: 'Cascadia Mono, Consolas, monospace', fontSize: 14,
-  });
-  const fit = new FitAddon.FitAddon();
-  const search = new SearchAddon.SearchAddon();
+  // The app's palette, font and size come in the query, so the first paint is already the app's.
+  const query = new URLSearchParams(location.search);
+  const color = (name, fallback) => /^[0-9a-f]{6}$/i.test(query.get(name) || '') ? '#' + query.get(name) : fallback;
+  const first = { background: color('bg', '#101216'), foreground: color('fg', '#ffffff') };
+  document.body.style.background = first.background;
+  let term, fit, search;
   const state = {
-    neighbors: { left: false, right: false, up: false, down: false }, zooming: false, petImages: true,
-    pty: null, lastGesture: 0, programCopied: false, copyOnSelect: false, lastOutput: 0, activityPosted: 0,
+    neighbors: { left: false, right: false, up: false, down: false }, zooming: false, petImages: true, finding: false,
+    pty: null, lastGesture: 0, programCopied: false, copyOnSelect: false, lastOutput: 0, activityPosted: 0, activityTimer: 0,
     decorations: { matchBackground: '#5a4a00', activeMatchBackground: '#009dc1', matchOverviewRuler: '#5a4a00', activeMatchColorOverviewRuler: '#009dc1' },
   };
-  const images = new Map();   // kitty key -> { id, columns, rows, data }
+  const images = new Map();   // kitty key -> { id, columns, rows, data, format, width, height }
   const placed = [];          // { id, element, marker, column, columns, rows }
+  const missed = new Map();   // kitty key -> { marker, column } where a repeat was asked before its resend
   const layer = document.getElementById('images');
 
   try {
+    term = new Terminal({
+      allowProposedApi: true, scrollback: 10000, cursorStyle: 'bar', cursorInactiveStyle: 'outline',
+      fontFamily: query.get('font') || 'Cascadia Mono, Consolas, monospace', fontSize: Number(query.get('size')) || 14,
+      theme: first, linkHandler: { activate: (_, uri) => post({ type: 'link', uri }) },
+    });
+    fit = new FitAddon.FitAddon();
+    search = new SearchAddon.SearchAddon();
     term.loadAddon(fit);
     term.loadAddon(search);
     term.loadAddon(new Unicode11Addon.Unicode11Addon());
@@ -54,6 +62,12 @@
     return lines;
   };
   const gesture = () => { state.lastGesture = Date.now(); };
+  // How long ago the last output happened, at most once a second and once more when a burst ends.
+  const postActivity = () => {
+    state.activityTimer = 0;
+    state.activityPosted = Date.now();
+    post({ type: 'activity', age: state.activityPosted - state.lastOutput });
+  };
 
   term.onData(data => post({ type: 'input', data }));
   term.onBinary(data => post({ type: 'input', data }));
@@ -62,26 +76,23 @@
   term.onTitleChange(title => post({ type: 'title', title }));
   term.onScroll(() => layoutImages());
   term.onSelectionChange(() => {
-    if (state.copyOnSelect && term.hasSelection()) post({ type: 'shortcut', name: 'copy', text: term.getSelection() });
+    if (state.copyOnSelect && !state.finding && term.hasSelection()) post({ type: 'shortcut', name: 'copy', text: term.getSelection() });
   });
   search.onDidChangeResults(({ resultIndex, resultCount }) => post({ type: 'search-results', index: resultIndex, count: resultCount }));
 
-  // Notifications: OSC 9 carries the body; OSC 777 "notify;title;body".
-  term.parser.registerOscHandler(9, body => { if (body && !/^\d;/.test(body)) post({ type: 'program-status', body }); return true; });
-  term.parser.registerOscHandler(777, data => {
-    const [kind, title, body] = data.split(';');
-    if (kind === 'notify') post({ type: 'program-status', body: body || title || '' });
-    return true;
-  });
+  // A program's own status: OSC 9;5 carries its key=value tokens.
+  term.parser.registerOscHandler(9, body => { if (body.startsWith('5;')) post({ type: 'program-status', body: body.slice(2) }); return true; });
   // OSC 52: the program writes the clipboard. Reads ("?") are never answered.
   term.parser.registerOscHandler(52, data => {
     const payload = data.slice(data.indexOf(';') + 1);
     if (!payload || payload === '?') return true;
     let text;
     try { text = new TextDecoder().decode(decode(payload)); } catch { return true; }
-    if (text.length > 1024 * 1024) { post({ type: 'program-copy-refused', length: text.length }); return true; }
+    const message = { type: 'program-copy', text, sinceGesture: state.lastGesture ? Date.now() - state.lastGesture : -1 };
+    // The app drops a message over 1 MiB of JSON, so a copy that large is refused here.
+    if (JSON.stringify(message).length > 1024 * 1024) { post({ type: 'program-copy-refused', length: text.length }); return true; }
     state.programCopied = true;
-    post({ type: 'program-copy', text, sinceGesture: state.lastGesture ? Date.now() - state.lastGesture : -1 });
+    post(message);
     return true;
   });
 
@@ -138,19 +149,50 @@
 
   // ---- Pictures ----
 
-  function place(entry) {
+  // A PNG as it is; raw pixels (f=24 RGB, f=32 RGBA) drawn on a canvas of the picture's size.
+  function picture(entry) {
+    if (entry.format === 100 || !(entry.width > 0 && entry.height > 0)) {
+      const element = document.createElement('img');
+      element.src = 'data:image/png;base64,' + entry.data;
+      return element;
+    }
+    const bytes = decode(entry.data), step = entry.format === 24 ? 3 : 4;
+    const pixels = new ImageData(entry.width, entry.height);
+    for (let index = 0; index < entry.width * entry.height && index * step + step - 1 < bytes.length; index++) {
+      pixels.data.set(bytes.subarray(index * step, index * step + 3), index * 4);
+      pixels.data[index * 4 + 3] = step === 4 ? bytes[index * step + 3] : 255;
+    }
+    const element = document.createElement('canvas');
+    element.width = entry.width;
+    element.height = entry.height;
+    element.getContext('2d').putImageData(pixels, 0, 0);
+    return element;
+  }
+
+  // Runs once everything written before it has been parsed, so the cursor is where the picture was sent.
+  const afterWrites = action => term.write('', action);
+  const cellsOf = entry => ({
+    columns: entry.columns || (entry.width > 0 ? Math.ceil(entry.width / cellWidth()) : 0),
+    rows: entry.rows || (entry.height > 0 ? Math.ceil(entry.height / cellHeight()) : 0),
+  });
+  // Moves the cursor past a picture's last cell, in line with the text around it, as the protocol does.
+  const passPicture = entry => {
+    const { columns, rows } = cellsOf(entry);
+    if (state.petImages && rows > 0) term.write('\n'.repeat(rows - 1) + (columns > 0 ? '\x1b[' + columns + 'C' : ''));
+  };
+
+  // The picture at the place given, or at the cursor.
+  function place(entry, at) {
     if (!state.petImages) return;
-    const buffer = term.buffer.active;
-    const element = document.createElement('img');
-    element.src = 'data:image/png;base64,' + entry.data;
+    const element = picture(entry);
     layer.appendChild(element);
-    placed.push({ id: entry.id, element, marker: term.registerMarker(0), column: buffer.cursorX, columns: entry.columns, rows: entry.rows });
+    placed.push({ id: entry.id, element, marker: at ? at.marker : term.registerMarker(0), column: at ? at.column : term.buffer.active.cursorX, ...cellsOf(entry) });
     layoutImages();
   }
 
   function remove(id) {
     for (let index = placed.length - 1; index >= 0; index--) {
-      if (id !== undefined && placed[index].id !== id) continue;
+      if (id && placed[index].id !== id) continue;
       placed[index].element.remove();
       if (placed[index].marker) placed[index].marker.dispose();
       placed.splice(index, 1);
@@ -179,12 +221,8 @@
       case 'output': {
         const bytes = decode(message.data);
         term.write(bytes, layoutImages);
-        const now = Date.now();
-        if (now - state.activityPosted > 1000) {
-          post({ type: 'activity', age: state.lastOutput ? now - state.lastOutput : 0 });
-          state.activityPosted = now;
-        }
-        state.lastOutput = now;
+        state.lastOutput = Date.now();
+        if (!state.activityTimer) state.activityTimer = setTimeout(postActivity, Math.max(0, 1000 - (state.lastOutput - state.activityPosted)));
         break;
       }
       case 'pty':
@@ -203,32 +241,72 @@
         state.neighbors = { left: !!message.left, right: !!message.right, up: !!message.up, down: !!message.down };
         break;
       case 'kitty-image': {
-        const entry = { id: message.id, columns: message.columns, rows: message.rows, data: message.data };
+        const entry = {
+          id: message.id, columns: message.columns, rows: message.rows, data: message.data,
+          format: message.format, width: message.width, height: message.height,
+        };
         images.set(message.key, entry);
-        place(entry);
+        afterWrites(() => {
+          const at = message.resend ? missed.get(message.key) : undefined;
+          missed.delete(message.key);
+          place(entry, at);
+        });
+        if (!message.resend) passPicture(entry);
         break;
       }
       case 'kitty-again': {
         const entry = images.get(message.key);
-        if (entry) place({ ...entry, id: message.id });
-        else post({ type: 'kitty-miss', key: message.key });
+        afterWrites(() => {
+          if (entry) place({ ...entry, id: message.id });
+          else {
+            missed.set(message.key, { marker: term.registerMarker(0), column: term.buffer.active.cursorX });
+            post({ type: 'kitty-miss', key: message.key });
+          }
+        });
+        if (entry) passPicture(entry);
         break;
       }
       case 'kitty-delete':
-        remove(message.id);
+        afterWrites(() => remove(message.id));
         break;
     }
   });
 
   // ---- Calls from the app ----
 
+  // The first place the text is on screen, in cells: a wide character takes two.
   const firstMatch = text => {
-    const lines = viewportLines();
-    for (let row = 0; row < lines.length; row++) {
-      const column = lines[row].indexOf(text);
-      if (column >= 0) return { row, column };
+    const buffer = term.buffer.active;
+    for (let row = 0; row < term.rows; row++) {
+      const line = buffer.getLine(buffer.viewportY + row);
+      let chars = '';
+      const cells = [];
+      for (let x = 0; line && x < line.length; x++) {
+        const cell = line.getCell(x);
+        if (!cell || cell.getWidth() === 0) continue;
+        const glyph = cell.getChars() || ' ';
+        for (let unit = 0; unit < glyph.length; unit++) cells.push(x);
+        chars += glyph;
+      }
+      const index = chars.indexOf(text);
+      if (index < 0 || text.length === 0) continue;
+      const last = cells[index + text.length - 1];
+      return { row, column: cells[index], length: last + line.getCell(last).getWidth() - cells[index] };
     }
     return null;
+  };
+  // Key codes of the keys a check presses, which xterm reads from a key event.
+  const keyCodes = { Enter: 13, Tab: 9, Escape: 27, Backspace: 8, ArrowLeft: 37, ArrowUp: 38, ArrowRight: 39, ArrowDown: 40, F2: 113, F4: 115 };
+  // Whether the first font of a family list is on the machine: text set in it measures otherwise than in the fallbacks.
+  const fontAvailable = family => {
+    const name = family.split(',')[0].trim().replace(/^["']|["']$/g, '');
+    const context = document.createElement('canvas').getContext('2d');
+    return ['monospace', 'serif'].some(fallback => {
+      context.font = '72px ' + fallback;
+      const plain = context.measureText('mmmmmmmmmmlli10O@').width;
+      context.font = `72px "${name}", ${fallback}`;
+      return context.measureText('mmmmmmmmmmlli10O@').width !== plain;
+    });
   };
 
   window.sic = {
@@ -268,7 +346,7 @@
     selectAndRelease(text) {
       const found = firstMatch(text);
       if (!found) return '';
-      term.select(found.column, term.buffer.active.viewportY + found.row, text.length);
+      term.select(found.column, term.buffer.active.viewportY + found.row, found.length);
       return term.getSelection();
     },
     programCopied: () => state.programCopied,
@@ -282,12 +360,14 @@
     lineHeight: () => cellHeight(),
     font() {
       const family = term.options.fontFamily;
-      return { family, loaded: document.fonts.check(term.options.fontSize + 'px ' + family.split(',')[0]), cellWidth: cellWidth() };
+      return { family, loaded: fontAvailable(family), cellWidth: cellWidth() };
     },
     input(text) { term.input(text, true); },
     /** A key pressed in the terminal; true when the page or xterm handled it. */
     key(key, modifiers) {
       const event = new KeyboardEvent('keydown', { key, ...modifiers, bubbles: true, cancelable: true });
+      const keyCode = keyCodes[key] || (key.length === 1 ? key.toUpperCase().charCodeAt(0) : 0);
+      Object.defineProperty(event, 'keyCode', { get: () => keyCode });
       return !textarea().dispatchEvent(event);
     },
     neighbors: () => state.neighbors,
@@ -306,7 +386,10 @@
     clear() { term.clear(); remove(); },
     find(text, { backward, incremental }) {
       const options = { incremental, decorations: state.decorations };
-      return backward ? search.findPrevious(text, options) : search.findNext(text, options);
+      // The match the search selects is not the user's selection, so it is not copied.
+      state.finding = true;
+      try { return backward ? search.findPrevious(text, options) : search.findNext(text, options); }
+      finally { state.finding = false; }
     },
     clearFind() { search.clearDecorations(); term.clearSelection(); },
     screenText: () => viewportLines().join('\n').replace(/\s+$/, ''),
