@@ -25,7 +25,9 @@ internal sealed partial class MainWindow
     private readonly TextBox _search = new() { PlaceholderText = "Search conversations" };
     private readonly Grid _panel = new() { Padding = new(8), RowSpacing = 6 };
     private SessionPane? _active;
-    private bool _indexing, _switching;
+    private bool _indexing, _indexAgain, _switching;
+    /// <summary>The index running now, which a request made meanwhile runs again after.</summary>
+    private Task? _indexRun;
 
     private IReadOnlyCollection<string> HiddenAgents => [.. _agents.Where(agent => !agent.IsOn).Select(agent => agent.Id)];
 
@@ -54,6 +56,17 @@ internal sealed partial class MainWindow
         var settings = _theme.IconButton("\uE713", "Settings", 28, 12);
         settings.Click += (_, _) => OpenSettings();
         tools.Children.Add(settings);
+        // The way back to a hidden panel, and to the settings, from the tab strip.
+        var panel = _theme.IconButton("\uE700", "Show or hide the side panel", 28, 12);
+        panel.Click += (_, _) =>
+        {
+            _preferences.PanelOpen = !_preferences.PanelOpen;
+            SaveSettings();
+            PlacePanel();
+        };
+        var stripSettings = _theme.IconButton("\uE713", "Settings", 28, 12);
+        stripSettings.Click += (_, _) => OpenSettings();
+        _tabs.TabStripHeader = new StackPanel { Orientation = Orientation.Horizontal, Children = { panel, stripSettings } };
         _body.Children.Add(_panel);
         PlacePanel();
         try
@@ -82,17 +95,33 @@ internal sealed partial class MainWindow
         Grid.SetColumn(_main, right ? 0 : 1);
     }
 
-    /// <summary>Reads the switched-on agents' history into the catalog off the window's thread, then lists it.</summary>
-    private async Task IndexAsync()
+    /// <summary>Reads the switched-on agents' history into the catalog off the window's thread, then lists it;
+    /// asked while it runs, it runs once more after.</summary>
+    private Task IndexAsync()
     {
-        if (_indexer is not { } indexer || _indexing) return;
+        if (_indexRun is { IsCompleted: false } running)
+        {
+            _indexAgain = true;
+            return running;
+        }
+        return _indexRun = IndexRunAsync();
+    }
+
+    private async Task IndexRunAsync()
+    {
+        if (_indexer is not { } indexer) return;
         _indexing = true;
         try
         {
-            var agents = _agents.Where(agent => agent.IsOn).ToList();
-            var result = await Task.Run(() => indexer.Refresh(agents));
-            foreach (var warning in result.Warnings) Diagnostics.Log("index: " + warning);
-            Diagnostics.Log($"index: {result.Imported} imported, {result.Unchanged} unchanged, {result.Failed} failed");
+            do
+            {
+                _indexAgain = false;
+                var agents = _agents.Where(agent => agent.IsOn).ToList();
+                var result = await Task.Run(() => indexer.Refresh(agents));
+                foreach (var warning in result.Warnings) Diagnostics.Log("index: " + warning);
+                Diagnostics.Log($"index: {result.Imported} imported, {result.Unchanged} unchanged, {result.Failed} failed");
+            }
+            while (_indexAgain);
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
@@ -148,13 +177,16 @@ internal sealed partial class MainWindow
             folderRows.Children.Add(Row(Workspaces.ScratchName, "Tabs outside the listed folders", () => ShowWorkspace(Workspaces.ScratchId, null)));
 
         var groups = TabGroups.Clean(_preferences.TabGroups)
-            .Where(group => TabGroups.Shown(group, _preferences.AgentFilter, _preferences.ScopeFolder, HiddenAgents)).ToList();
+            .Where(group => TabGroups.Shown(group, _preferences.AgentFilter, _preferences.ScopeFolder, HiddenAgents)
+                && TabGroups.Matches(group, _search.Text, _preferences.ConversationNames)).ToList();
         if (groups.Count > 0)
         {
             var groupRows = Section("tab-groups", "Tab groups", groups.Count);
             foreach (var group in groups)
             {
-                var open = Row(TabGroups.Label(group, _preferences.ConversationNames), TabGroups.Summary(group), () => OpenTabGroup(group));
+                var shown = _hosts.FirstOrDefault(host => host.Saved.Id == group.Id);
+                var state = shown is null ? "" : TabGroups.Same(shown.Saved, group) ? " · open" : " · open, changed";
+                var open = Row(TabGroups.Label(group, _preferences.ConversationNames) + state, TabGroups.Summary(group), () => OpenTabGroup(group));
                 var remove = _theme.IconButton("\uE711", "Forget this tab group", 24, 10);
                 remove.Click += (_, _) => { _preferences.TabGroups = TabGroups.Remove(_preferences.TabGroups, group.Id); SaveSettings(); RefreshPanel(); };
                 groupRows.Children.Add(Beside(open, remove));
@@ -223,10 +255,14 @@ internal sealed partial class MainWindow
         new(Workspaces.NewId(), conversation.AgentId, conversation.Title, conversation.WorkingDirectory ?? _workspace.Home ?? "",
             conversation.SessionId, null, null, conversation.HistoryDirectory);
 
-    /// <summary>Shows the conversation in the active pane when it runs nothing, else in a new tab.</summary>
+    /// <summary>The open workspace's panes; the parked workspaces' stay as they are.</summary>
+    private IEnumerable<SessionPane> OpenPanes => _tabs.TabItems.OfType<TabViewItem>().SelectMany(item => ((TabHost)item.Tag).Panes);
+
+    /// <summary>Shows the conversation in the active pane when it runs nothing and holds no conversation of its own, else in a new tab.</summary>
     private void Preview(Conversation conversation)
     {
-        if (_active is { IsRunning: false, Closing: false } pane && _hosts.Any(host => host.Panes.Contains(pane)))
+        if (_active is { IsRunning: false, Closing: false } pane && (pane.Descriptor.SessionId is null || pane.Descriptor.Unsaved)
+            && OpenPanes.Contains(pane))
         {
             pane.UpdateIdentity(PaneFor(conversation) with { Id = pane.Descriptor.Id });
             pane.RefreshName();
@@ -258,7 +294,7 @@ internal sealed partial class MainWindow
         var key = saved.SessionId is { } id ? TabLabels.Key(saved.AgentId, id) : null;
         var conversation = key is null ? null : catalog.GetHeader(key);
         pane.HistoryMissing = key is not null && conversation is null && !_indexing ? "This conversation is not in the agent's history." : null;
-        pane.ShowPreview(conversation, pane.HistoryMissing,
+        pane.ShowPreview(conversation, null,
             conversation is null ? null : () => Task.Run(() => catalog.GetBodyStart(key!, 200_000).Text));
     }
 
@@ -269,7 +305,18 @@ internal sealed partial class MainWindow
         var conversation = catalog.GetHeader(TabLabels.Key(pane.AgentId, id));
         if (conversation is null) return ResumeVerdict.SessionMissing;
         if (!File.Exists(conversation.SourcePath) && !Directory.Exists(conversation.SourcePath)) return ResumeVerdict.SourceMissing;
-        return PinnedFolders.Same(conversation.WorkingDirectory, pane.WorkingDirectory) ? ResumeVerdict.Ready : ResumeVerdict.IdentityChanged;
+        // The database agents are asked whether the session is still theirs.
+        try
+        {
+            if (_agents.FirstOrDefault(known => known.Id == pane.AgentId) is { } agent && pane.AgentId is "hermes" or "opencode"
+                && !(pane.AgentId == "hermes" ? HermesHistoryReader.Exists(agent, id) : OpenCodeHistoryReader.Exists(agent, id)))
+                return ResumeVerdict.SessionMissing;
+        }
+        catch (Exception error) when (error is IOException or InvalidDataException or Microsoft.Data.Sqlite.SqliteException)
+        {
+            Diagnostics.Log($"{pane.AgentId} session {id}: {error.Message}");
+        }
+        return FolderIdentity.Same(conversation.WorkingDirectory, pane.WorkingDirectory) ? ResumeVerdict.Ready : ResumeVerdict.IdentityChanged;
     }
 
     /// <summary>A conversation already open in a pane is shown there; otherwise it resumes in a new tab.</summary>
@@ -283,8 +330,18 @@ internal sealed partial class MainWindow
             if (_active?.Descriptor.SessionId != conversation.SessionId) return;
             open = _active;
         }
-        _tabs.SelectedItem = HostOf(open).Item;
-        if (!open.IsRunning) await StartPaneAsync(open, "resume from list");
+        ShowTab(HostOf(open));
+        if (!open.IsRunning) await Resume(open, "resume from list");
+    }
+
+    /// <summary>Starts the pane through its own gate, so a resume already under way is not started twice.</summary>
+    private Task<bool> Resume(SessionPane pane, string trigger) => pane.ResumeOnceAsync(() => StartPaneAsync(pane, trigger));
+
+    /// <summary>Selects the tab, first switching to the workspace it is parked in.</summary>
+    private void ShowTab(TabHost host)
+    {
+        if (_open.Values.FirstOrDefault(workspace => workspace.Parked.Contains(host.Item)) is { } parked) ShowWorkspace(parked.Id, parked.Home);
+        _tabs.SelectedItem = host.Item;
     }
 
     /// <summary>Links a pane to a saved conversation of its agent in its folder that no other pane holds.</summary>
@@ -312,10 +369,11 @@ internal sealed partial class MainWindow
     }
 
     /// <summary>
-    /// After a new Codex conversation is launched, the rollout it writes in the pane's folder gives
-    /// the pane its session id; launches at the same place take turns so each finds its own.
+    /// After a new Codex or Hermes conversation is launched, the rollout or history row it writes in
+    /// the pane's folder gives the pane its session id; launches at the same place take turns so
+    /// each finds its own.
     /// </summary>
-    private async Task LearnCodexIdentityAsync(SessionPane pane, AgentDefinition agent, CreationTurn turn)
+    private async Task LearnCreatedIdentityAsync(SessionPane pane, AgentDefinition agent, CreationTurn turn)
     {
         try
         {
@@ -324,10 +382,21 @@ internal sealed partial class MainWindow
             var held = _hosts.SelectMany(host => host.Panes).Select(each => each.Descriptor.SessionId).OfType<string>().ToHashSet();
             for (var wait = TimeSpan.Zero; wait < CreationTurns.Wait && !pane.Closing; wait += TimeSpan.FromSeconds(1))
             {
-                var created = CodexSessions.FindCreated(agent, pane.Descriptor.WorkingDirectory, launched, held);
-                if (created.Count > 0)
+                string? created = null;
+                try
                 {
-                    pane.UpdateIdentity(pane.Descriptor with { SessionId = created.MinBy(rollout => rollout.StartedAt)!.SessionId, Unsaved = false });
+                    created = agent.Id == "codex"
+                        ? CodexSessions.FindCreated(agent, pane.Descriptor.WorkingDirectory, launched, held).MinBy(rollout => rollout.StartedAt)?.SessionId
+                        : HermesHistoryReader.FindCreated(agent, pane.Descriptor.WorkingDirectory, launched)
+                            .Where(conversation => !held.Contains(conversation.SessionId)).MinBy(conversation => conversation.StartedAt)?.SessionId;
+                }
+                catch (Exception error) when (error is IOException or InvalidDataException or Microsoft.Data.Sqlite.SqliteException)
+                {
+                    Diagnostics.Log($"new {agent.Id} session of {pane.Descriptor.Id}: {error.Message}");
+                }
+                if (created is not null)
+                {
+                    pane.UpdateIdentity(pane.Descriptor with { SessionId = created, Unsaved = false });
                     pane.RefreshName();
                     RefreshTab(HostOf(pane));
                     SaveLayout();
@@ -419,17 +488,27 @@ internal sealed partial class MainWindow
             ShowNotice("A tab group keeps a tab of two panes or more; split this tab first.");
             return;
         }
-        _preferences.TabGroups = TabGroups.Put(TabGroups.Clean(_preferences.TabGroups), host.Saved);
+        var groups = TabGroups.Clean(_preferences.TabGroups);
+        if (TabGroups.Find(groups, host.Saved.Id) is { } saved && TabGroups.Same(saved, host.Saved))
+        {
+            ShowNotice("This tab group is saved as it is.");
+            return;
+        }
+        ShowNotice(TabGroups.Contains(groups, host.Saved.Id) ? "The tab group was updated." : "The tab group was saved.");
+        _preferences.TabGroups = TabGroups.Put(groups, host.Saved);
         SaveSettings();
         RefreshPanel();
     }
 
-    /// <summary>An open group is selected; otherwise its panes open as a new tab.</summary>
+    /// <summary>An open group is selected, in whichever workspace holds it; otherwise its panes open as a new tab.</summary>
     private void OpenTabGroup(SavedTab group)
     {
-        if (_tabs.TabItems.OfType<TabViewItem>().FirstOrDefault(item => ((TabHost)item.Tag).Saved.Id == group.Id) is { } open)
+        if (!_hosts.Any(host => host.Saved.Id == group.Id)
+            && _workspaces.FirstOrDefault(workspace => workspace.Id != _workspace.Id && workspace.Tabs.Any(tab => tab.Id == group.Id)) is { } holder)
+            ShowWorkspace(holder.Id, holder.Home);
+        if (_hosts.FirstOrDefault(host => host.Saved.Id == group.Id) is { } open)
         {
-            _tabs.SelectedItem = open;
+            ShowTab(open);
             return;
         }
         if (!RoomForTab()) return;
@@ -442,33 +521,45 @@ internal sealed partial class MainWindow
 
     // ---- Resume all ----
 
-    /// <summary>Every open tab's saved agent panes that are not running, as steps per tab, with what is left out counted.</summary>
+    /// <summary>Where an agent pane stands for Resume all.</summary>
+    private PaneStartState StartStateOf(SessionPane pane) =>
+        pane.IsRunning ? PaneStartState.Running
+        : pane.Closing ? PaneStartState.Closing
+        : !_agents.Any(agent => agent.Id == pane.Descriptor.AgentId && agent.IsOn) ? PaneStartState.AgentOff
+        : pane.Descriptor.SessionId is null || pane.Descriptor.Unsaved ? PaneStartState.Unlinked
+        : PaneStartState.Resumable;
+
+    /// <summary>Every open tab's resumable agent panes, as steps per tab, with what is left out counted:
+    /// the agent panes of the other workspaces, parked or not yet opened, among them.</summary>
     private ResumeAllPlan PlanResumeAll(IReadOnlyList<TabHost> hosts)
     {
         var steps = new List<ResumeAllStep>();
-        int running = 0, unlinked = 0, off = 0;
+        var states = new List<PaneStartState>();
         for (var tab = 0; tab < hosts.Count; tab++)
         {
             var panes = new List<int>();
             var list = hosts[tab].Panes.ToList();
             for (var index = 0; index < list.Count; index++)
             {
-                var saved = list[index].Descriptor;
-                if (saved.AgentId == "shell") continue;
-                if (list[index].IsRunning) running++;
-                else if (!_agents.Any(agent => agent.Id == saved.AgentId && agent.IsOn)) off++;
-                else if (saved.SessionId is null || saved.Unsaved) unlinked++;
-                else panes.Add(index);
+                if (list[index].Descriptor.AgentId == "shell") continue;
+                var state = StartStateOf(list[index]);
+                states.Add(state);
+                if (state == PaneStartState.Resumable) panes.Add(index);
             }
             if (panes.Count > 0) steps.Add(new ResumeAllStep(tab, panes));
         }
-        var leftOver = _open.Values.Where(workspace => workspace.Id != _workspace.Id).SelectMany(workspace => workspace.Parked)
+        var parked = _open.Values.Where(workspace => workspace.Id != _workspace.Id).SelectMany(workspace => workspace.Parked)
             .Sum(item => ((TabHost)item.Tag).Panes.Count(pane => pane.Descriptor.AgentId != "shell" && !pane.IsRunning));
-        return new ResumeAllPlan(steps, running, unlinked, leftOver, off);
+        var unopened = _workspaces.Where(workspace => workspace.Id != _workspace.Id && !_open.ContainsKey(workspace.Id))
+            .Sum(workspace => workspace.Tabs.Sum(tab => tab.Panes.Count(pane => pane.AgentId != "shell")));
+        return new ResumeAllPlan(steps, states.Count(state => state == PaneStartState.Running), states.Count(state => state == PaneStartState.Unlinked),
+            parked + unopened, states.Count(state => state == PaneStartState.AgentOff));
     }
 
     private async Task ResumeAllAsync()
     {
+        // The index first, so conversations it confirms are resumed too.
+        if (_indexRun is { } indexing) await indexing;
         var hosts = _tabs.TabItems.OfType<TabViewItem>().Select(item => (TabHost)item.Tag).ToList();
         var plan = PlanResumeAll(hosts);
         var failures = new List<string>();
@@ -479,7 +570,7 @@ internal sealed partial class MainWindow
             var panes = hosts[step.Tab].Panes.ToList();
             foreach (var index in step.Panes)
             {
-                if (await StartPaneAsync(panes[index], "resume all")) started++;
+                if (await Resume(panes[index], "resume all")) started++;
                 else failures.Add(panes[index].NameText);
             }
         }

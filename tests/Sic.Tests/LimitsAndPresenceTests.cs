@@ -10,7 +10,7 @@ public class LimitsAndPresenceTests
 {
     private static readonly DateTimeOffset T0 = new(2026, 12, 24, 10, 0, 0, TimeSpan.Zero);
 
-    private static void Execute(string database, string sql)
+    internal static void Execute(string database, string sql)
     {
         using var connection = new SqliteConnection("Data Source=" + database + ";Pooling=False");
         connection.Open();

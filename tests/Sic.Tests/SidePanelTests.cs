@@ -118,4 +118,60 @@ public class SidePanelTests
         Assert.Equal(new HashSet<string>([SectionFolds.Root(@"C:\a"), "tabs:scratch"], StringComparer.OrdinalIgnoreCase), pruned);
         Assert.DoesNotContain(SectionFolds.Root(@"C:\a"), SectionFolds.With(pruned, "root:C:\\A", false));
     }
+
+    [Fact]
+    public void SidechainsEmptyFilesAndAHalfWrittenLineLeaveOnlyTheConversationsThemselves()
+    {
+        var home = Directory.CreateTempSubdirectory().FullName;
+        var claude = new AgentDefinition("claude", "Claude Code", "claude", [], Path.Combine(home, ".claude"));
+        var codex = new AgentDefinition("codex", "Codex", "codex", [], Path.Combine(home, ".codex"));
+        var project = Directory.CreateDirectory(Path.Combine(claude.HistoryDirectory, "projects", "C--work")).FullName;
+        const string id = "0b7c1d2e-1111-4222-8333-944445555666";
+        var parent = Path.Combine(project, id + ".jsonl");
+        File.WriteAllLines(parent, [
+            """{"type":"user","sessionId":"ffffffff-1111-4222-8333-944445555666","cwd":"C:\\work","message":{"role":"user","content":"<command-name>/init</command-name>"}}""",
+            """{"type":"user","sessionId":"ffffffff-1111-4222-8333-944445555666","cwd":"C:\\work","message":{"role":"user","content":"Tidy the walrus loader"}}""",
+            """{"type":"user","isSidechain":true,"sessionId":"ffffffff-1111-4222-8333-944445555666","message":{"role":"user","content":"helper octopus task"}}""",
+            """{"type":"assistant","sessionId":"ffffffff-1111-4222-8333-94444555""",
+        ]);
+        File.WriteAllLines(Path.Combine(project, "agent-1a2b3c.jsonl"), [
+            """{"type":"user","isSidechain":true,"sessionId":"0b7c1d2e-1111-4222-8333-944445555666","message":{"role":"user","content":"sidechain narwhal"}}""",
+        ]);
+        File.WriteAllText(Path.Combine(project, "1c7c1d2e-1111-4222-8333-944445555666.jsonl"), "");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(codex.HistoryDirectory, "sessions")).FullName, "rollout-2026-12-24-x.jsonl"), "");
+        var catalog = new ConversationCatalog(Path.Combine(home, "catalog.db"));
+
+        var result = new HistoryIndexer(catalog).Refresh([claude, codex]);
+        Assert.Equal((1, 0), (result.Imported, result.Failed));
+        var found = Assert.Single(catalog.Search(""));
+        Assert.Equal((id, "Tidy the walrus loader", parent), (found.SessionId, found.Title, found.SourcePath));
+        Assert.Empty(catalog.Search("octopus"));
+        Assert.Empty(catalog.Search("narwhal"));
+
+        var large = TranscriptReader.ReadMetadata(claude, parent, "large")!;
+        Assert.Equal(("Tidy the walrus loader", "You\nTidy the walrus loader"), (large.Title, large.Body));
+    }
+
+    [Fact]
+    public void ANewHermesSessionIsFoundByItsFolderAndStartAndFoldersBySpelling()
+    {
+        var home = Directory.CreateTempSubdirectory().FullName;
+        var hermes = new AgentDefinition("hermes", "Hermes", "hermes", [], home);
+        var folder = Path.Combine(home, "work");
+        LimitsAndPresenceTests.Execute(Path.Combine(home, "state.db"), $"""
+            CREATE TABLE sessions(id TEXT, source TEXT, started_at REAL, cwd TEXT, title TEXT);
+            CREATE TABLE messages(id INTEGER, session_id TEXT, role TEXT, content TEXT);
+            INSERT INTO sessions VALUES('20261224_100000_before', 'cli', 1766570400, '{folder}', 'old');
+            INSERT INTO sessions VALUES('20261224_110000_abc123', 'cli', 1766574000, '{folder}{Path.DirectorySeparatorChar}', 'new');
+            INSERT INTO sessions VALUES('20261224_110001_elsewhere', 'cli', 1766574001, '{home}', 'other');
+            INSERT INTO messages VALUES(1, '20261224_110000_abc123', 'user', 'Count the penguins');
+            """);
+
+        var created = Assert.Single(HermesHistoryReader.FindCreated(hermes, folder, DateTimeOffset.FromUnixTimeSeconds(1766573000)));
+        Assert.Equal(("20261224_110000_abc123", "You\nCount the penguins"), (created.SessionId, created.Body));
+        Assert.True(HermesHistoryReader.Exists(hermes, "20261224_100000_before"));
+        Assert.False(HermesHistoryReader.Exists(hermes, "20261224_100000_gone00"));
+        Assert.True(FolderIdentity.Same(folder + Path.DirectorySeparatorChar, folder));
+        Assert.False(FolderIdentity.Same("", ""));
+    }
 }

@@ -263,9 +263,10 @@ public sealed class HistoryIndexer(ConversationCatalog catalog, long fullTextLim
                 if (file.Length > fullTextLimit)
                 {
                     var notice = $"Transcript is {file.Length / 1048576.0:N1} MiB, above the {fullTextLimit / 1048576.0:N0} MiB full-text limit. Identity, timing and the first message were imported; its text is not searchable.";
-                    return new Parsed(TranscriptReader.ReadMetadata(agent, file.FullName, notice), true, source, fingerprint);
+                    return TranscriptReader.ReadMetadata(agent, file.FullName, notice) is { } metadata ? new Parsed(metadata, true, source, fingerprint) : new Unchanged();
                 }
-                return new Parsed(TranscriptReader.ReadJsonLines(agent, file.FullName), false, source, fingerprint);
+                // A transcript with nothing said in it yet is read again once it changes.
+                return TranscriptReader.ReadJsonLines(agent, file.FullName) is { } conversation ? new Parsed(conversation, false, source, fingerprint) : new Unchanged();
             }
             catch (Exception exception) when (IsSourceError(exception)) { return new Failed(file.FullName, exception); }
         }
@@ -284,7 +285,8 @@ public sealed class HistoryIndexer(ConversationCatalog catalog, long fullTextLim
             if (!Directory.Exists(projects)) yield break;
             foreach (var group in new DirectoryInfo(projects).EnumerateDirectories("*", options))
                 foreach (var file in group.EnumerateFiles("*.jsonl", options))
-                    yield return file;
+                    // A sidechain's own file (agent-*.jsonl) is not a conversation.
+                    if (AgentLaunchBuilder.IsExactSessionId("claude", Path.GetFileNameWithoutExtension(file.Name))) yield return file;
         }
         else if (agent.Id == "codex")
         {

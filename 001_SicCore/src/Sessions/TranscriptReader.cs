@@ -34,30 +34,39 @@ public static class TranscriptReader {
     _ => "",
   };
 
-  /// <summary>Identity, timing and the first message only, for a transcript too large to index; <paramref name="notice"/> says why.</summary>
-  public static Conversation ReadMetadata(AgentDefinition agent, string path, string notice) =>
-    Read(agent, path, true) with { TextIndexed = false, TextNote = notice };
+  /// <summary>Identity, timing and the first message only, for a transcript too large to index; <paramref name="notice"/> says why.
+  /// Null, as for <see cref="ReadJsonLines"/>, when the file holds no conversation.</summary>
+  public static Conversation? ReadMetadata(AgentDefinition agent, string path, string notice) =>
+    Read(agent, path, true) is { } conversation ? conversation with { TextIndexed = false, TextNote = notice } : null;
 
-  /// <summary>The whole transcript: each turn as the speaker's name, a newline and its text, turns joined by a blank line.</summary>
-  public static Conversation ReadJsonLines(AgentDefinition agent, string path) => Read(agent, path, false);
+  /// <summary>The whole transcript: each turn as the speaker's name, a newline and its text, turns joined by a blank line.
+  /// Null when the file holds no conversation yet (nothing said in it), or is not one (a Claude file not named by a session id).
+  /// A line that is not JSON, such as the half-written last line of a live session, is passed over.</summary>
+  public static Conversation? ReadJsonLines(AgentDefinition agent, string path) => Read(agent, path, false);
 
-  private static Conversation Read(AgentDefinition agent, string path, bool firstMessageOnly) {
+  private static Conversation? Read(AgentDefinition agent, string path, bool firstMessageOnly) {
     string? sessionId = null, folder = null, summary = null, firstUser = null, titlePrompt = null;
+    // Claude names each transcript after its session; its sidechains' files have names of their own.
+    if (agent.Id == "claude" && !AgentLaunchBuilder.IsExactSessionId("claude", sessionId = Path.GetFileNameWithoutExtension(path))) return null;
     DateTimeOffset? started = null;
     var parts = new List<string>();
     using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
     using var reader = new StreamReader(stream);
     for (var line = reader.ReadLine(); line is not null; line = reader.ReadLine()) {
       if (string.IsNullOrWhiteSpace(line)) continue;
-      using var document = JsonDocument.Parse(line);
+      JsonDocument document;
+      try { document = JsonDocument.Parse(line); }
+      catch (JsonException) { continue; }
+      using var _ = document;
       var root = document.RootElement;
       var type = root.Text("type");
       if (DateTimeOffset.TryParse(root.Text("timestamp"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var time)) started ??= time;
       string? role = null, text = null;
       if (type == "summary") summary ??= root.Text("summary");
       else if (type is "user" or "assistant") {
-        // Claude: each turn carries the session id and folder; tool traffic has no text part.
-        sessionId ??= root.Text("sessionId");
+        // Claude: each turn carries the folder; tool traffic has no text part, and a sidechain's
+        // turns are not the conversation's.
+        if (root.Property("isSidechain").ValueKind == JsonValueKind.True) continue;
         folder ??= root.Text("cwd");
         if (root.Property("isMeta").ValueKind == JsonValueKind.True) continue;
         role = type; text = ReadText(root.Property("message").Property("content"));
@@ -75,13 +84,13 @@ public static class TranscriptReader {
         if (titlePrompt is null && ConversationTitles.IsMeaningful(text)) titlePrompt = text;
       }
       parts.Add((role == "user" ? "You" : agent.Name) + "\n" + text.Trim());
-      if (firstMessageOnly && sessionId is not null && firstUser is not null) break;
+      if (firstMessageOnly && sessionId is not null && titlePrompt is not null) break;
     }
-    // Claude names each transcript after its session.
-    if (sessionId is null && agent.Id == "claude") sessionId = Path.GetFileNameWithoutExtension(path);
+    if (parts.Count == 0 && summary is null) return null;
     if (string.IsNullOrEmpty(sessionId)) throw new InvalidDataException("The transcript names no session.");
     var updated = new DateTimeOffset(File.GetLastWriteTimeUtc(path));
-    return new Conversation(agent.Id, sessionId, ConversationTitles.Resolve(summary, titlePrompt ?? firstUser), folder, started ?? updated, updated,
-      Path.GetFullPath(path), agent.HistoryDirectory, firstMessageOnly ? parts.FirstOrDefault(part => part.StartsWith("You\n", StringComparison.Ordinal)) ?? "" : string.Join("\n\n", parts));
+    var prompt = titlePrompt ?? firstUser;
+    return new Conversation(agent.Id, sessionId, ConversationTitles.Resolve(summary, prompt), folder, started ?? updated, updated,
+      Path.GetFullPath(path), agent.HistoryDirectory, firstMessageOnly ? prompt is null ? "" : "You\n" + prompt.Trim() : string.Join("\n\n", parts));
   }
 }
