@@ -6,6 +6,7 @@
  */
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
 using Sic.App.Controls;
 using Sic.Core.Agents;
 using Sic.Core.Appearance;
@@ -45,8 +46,12 @@ internal sealed partial class MainWindow
         addFolder.Click += async (_, _) => await AddFolderAsync();
         var saveGroup = Theme.TextButton("Save tab group", "Keep this tab's panes to open again later");
         saveGroup.Click += (_, _) => SaveTabGroup();
+        var view = _theme.IconButton("\uE71C", "Group, sort and filter the conversations", 28, 12);
+        var viewMenu = new MenuFlyout();
+        viewMenu.Opening += (_, _) => FillViewMenu(viewMenu);
+        view.Flyout = viewMenu;
         var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-        foreach (var button in new[] { refresh, resumeAll, addFolder, saveGroup }) tools.Children.Add(button);
+        foreach (var button in new[] { refresh, resumeAll, addFolder, saveGroup, view }) tools.Children.Add(button);
         var top = new StackPanel { Spacing = 6, Children = { tools, _search } };
         _panel.Children.Add(top);
         var scroller = new ScrollViewer { Content = _sections };
@@ -81,6 +86,36 @@ internal sealed partial class MainWindow
         RefreshPanel();
         _ = IndexAsync();
         foreach (var pane in _hosts.SelectMany(host => host.Panes).Where(pane => !pane.IsRunning)) ShowConversation(pane);
+    }
+
+    /// <summary>The list's grouping and order, and its agent and folder filters, each a choice of the words the list reads.</summary>
+    private void FillViewMenu(MenuFlyout menu)
+    {
+        menu.Items.Clear();
+        void Choices(string title, IEnumerable<(string? Value, string Label)> choices, string? current, Action<string?> choose)
+        {
+            var sub = new MenuFlyoutSubItem { Text = title };
+            foreach (var (value, label) in choices)
+            {
+                var item = new RadioMenuFlyoutItem { Text = label, GroupName = title, IsChecked = value == current };
+                item.Click += (_, _) =>
+                {
+                    choose(value);
+                    SaveSettings();
+                    RefreshPanel();
+                };
+                sub.Items.Add(item);
+            }
+            menu.Items.Add(sub);
+        }
+        Choices("Group by", ConversationListing.Groupings.Select(word => ((string?)word, word)), ConversationListing.NormalizeGrouping(_preferences.GroupBy),
+            word => _preferences.GroupBy = word!);
+        Choices("Sort", ConversationListing.Sorts.Select(word => ((string?)word, word)), ConversationListing.NormalizeSort(_preferences.SortBy),
+            word => _preferences.SortBy = word!);
+        Choices("Agent", _agents.Where(agent => agent.IsOn).Select(agent => ((string?)agent.Id, agent.Name)).Prepend((null, "All agents")), _preferences.AgentFilter,
+            id => _preferences.AgentFilter = id);
+        Choices("Folder", PinnedFolders.Clean(_preferences.Folders).Select(folder => ((string?)folder, Workspaces.Leaf(folder))).Prepend((null, "All folders")),
+            _preferences.ScopeFolder, folder => _preferences.ScopeFolder = folder);
     }
 
     /// <summary>The panel at its width on the side the settings name, or hidden.</summary>
@@ -163,18 +198,48 @@ internal sealed partial class MainWindow
         }
 
         var folders = PinnedFolders.Clean(_preferences.Folders);
-        var folderRows = Section("folders", FolderWizardText.CardHeading, folders.Count);
-        if (folders.Count == 0) folderRows.Children.Add(_theme.Tertiary(FolderWizardText.Empty));
+        var folderRows = Section("folders", FolderWizardText.CardHeading, folders.Count, header => header.Note = FolderWizardText.NewSessionLine);
+        if (folders.Count == 0)
+        {
+            folderRows.Children.Add(_theme.Tertiary(FolderWizardText.Empty));
+            var line = _theme.Tertiary(FolderWizardText.CardLine);
+            line.TextWrapping = TextWrapping.Wrap;
+            folderRows.Children.Add(line);
+        }
         foreach (var folder in folders)
         {
             var mark = _preferences.FolderEmoji.GetValueOrDefault(folder);
             var open = Row((mark is null ? "" : mark + " ") + Workspaces.Leaf(folder), folder, () => ShowWorkspace(Workspaces.IdFor(folder), folder));
             var remove = _theme.IconButton("\uE711", "Remove this folder", 24, 10);
             remove.Click += (_, _) => RemoveFolder(folder);
-            folderRows.Children.Add(Beside(open, remove));
+            folderRows.Children.Add(Beside(open, Trailing(FolderMarkButton(folder), remove)));
         }
         if (_workspace.Id != Workspaces.ScratchId)
             folderRows.Children.Add(Row(Workspaces.ScratchName, "Tabs outside the listed folders", () => ShowWorkspace(Workspaces.ScratchId, null)));
+        // The folders the agents' history used most in the last month, that are not listed yet.
+        var suggested = SuggestedFolders(folders);
+        if (suggested.Count > 0 && folders.Count < Workspaces.MaxWorkspaces)
+        {
+            folderRows.Children.Add(_theme.Caption(FolderWizardText.Suggested));
+            foreach (var folder in suggested)
+                folderRows.Children.Add(Row("+ " + Workspaces.Leaf(folder), folder, () => AddFolder(folder)));
+        }
+
+        // The other workspaces' tabs, each under its workspace's name.
+        foreach (var workspace in _workspaces.Where(workspace => workspace.Id != _workspace.Id && workspace.Tabs.Count > 0))
+        {
+            var tabRows = Section(SectionFolds.Tabs(workspace.Id), Workspaces.Name(workspace), workspace.Tabs.Count, header =>
+            {
+                header.Note = Workspaces.Summary(workspace);
+                if (workspace.Home is { } home) header.Mark = _preferences.FolderEmoji.GetValueOrDefault(home);
+            });
+            foreach (var tab in workspace.Tabs)
+                tabRows.Children.Add(Row(TabLabels.TabTitle(tab, _preferences.ConversationNames), Workspaces.FolderOf(tab) ?? "", () =>
+                {
+                    ShowWorkspace(workspace.Id, workspace.Home);
+                    if (_hosts.FirstOrDefault(host => host.Saved.Id == tab.Id) is { } host) _tabs.SelectedItem = host.Item;
+                }));
+        }
 
         var groups = TabGroups.Clean(_preferences.TabGroups)
             .Where(group => TabGroups.Shown(group, _preferences.AgentFilter, _preferences.ScopeFolder, HiddenAgents)
@@ -197,8 +262,13 @@ internal sealed partial class MainWindow
         IReadOnlyList<Conversation> found;
         try
         {
-            found = catalog.Search(_search.Text.Length > 4096 ? _search.Text[..4096] : _search.Text, limit: 500,
+            found = catalog.Search(_search.Text.Length > 4096 ? _search.Text[..4096] : _search.Text, _preferences.AgentFilter, 500,
                 aliases: _preferences.ConversationNames, folderScope: _preferences.ScopeFolder, hiddenAgents: HiddenAgents);
+            // Pinned conversations stay listed however old they are.
+            if (_search.Text.Trim().Length == 0)
+                found = [.. found, .. catalog.Find(_preferences.PinnedConversations, _preferences.AgentFilter, _preferences.ScopeFolder, _preferences.ConversationNames, HiddenAgents)
+                    .Where(pinned => found.All(each => each.Key != pinned.Key))];
+            _search.PlaceholderText = $"Search {catalog.Count(HiddenAgents)} conversations";
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
@@ -208,21 +278,36 @@ internal sealed partial class MainWindow
         var sections = ConversationGroups.Arrange(found, _preferences.PinnedConversations, DateTimeOffset.Now, TimeZoneInfo.Local,
             _preferences.GroupBy, _preferences.SortBy, conversation => conversation.WorkingDirectory ?? "", folders, Theme.AgentName,
             ranked: _search.Text.Trim().Length > 0);
+        // The pinned group keeps its header while none of its conversations is listed.
+        if (_preferences.PinnedConversations.Count > 0 && sections.All(section => section.Group != ConversationGroup.Pinned))
+            sections = [ConversationSection.PinnedHeader, .. sections];
         foreach (var section in sections)
         {
             var key = section.Folder is { } folder ? SectionFolds.Root(folder) : section.Key;
             var rows = Section(key, section.Label, section.Conversations.Count, header =>
             {
+                header.CanFold = section.Conversations.Count > 0;
                 if (section.Group == ConversationGroup.Pinned) header.Trailing.Children.Add(PinMark.Create(_theme.TextSecondary, 12));
-                if (section.Folder is { Length: > 0 } home) header.Mark = _preferences.FolderEmoji.GetValueOrDefault(home);
+                if (section.Folder is { Length: > 0 } home)
+                {
+                    header.Mark = _preferences.FolderEmoji.GetValueOrDefault(home);
+                    if (TabColors.Resolve(_preferences.FolderColor.GetValueOrDefault(home), _theme.StripDark, _theme.Definition) is { } ink)
+                        header.Ink = new SolidColorBrush(Theme.Parse(ink));
+                }
             });
             foreach (var conversation in section.Conversations)
             {
-                var row = Row(conversation.Title, $"{Theme.AgentName(conversation.AgentId)} · {conversation.WorkingDirectory} · {conversation.UpdatedAt.LocalDateTime:g}",
+                // Under a folder's section, where below that folder the conversation ran.
+                var where = section.Folder is { Length: > 0 } root && conversation.WorkingDirectory is { } directory
+                    && ConversationGroups.Under(directory, root) is { Length: > 0 } below ? below : conversation.WorkingDirectory;
+                var row = Row(conversation.Title, $"{Theme.AgentName(conversation.AgentId)} · {where} · {Paths.RelativeTime(conversation.UpdatedAt)}",
                     () => Preview(conversation));
+                var pinned = _preferences.PinnedConversations.Contains(conversation.Key);
+                var pin = _theme.IconButton(pinned ? "\uE77A" : "\uE840", pinned ? "Unpin" : "Pin to the top of Sessions", 24, 10);
+                pin.Click += (_, _) => PinConversation(conversation.Key, !pinned);
                 var resume = _theme.IconButton("\uE768", "Resume", 24, 10);
                 resume.Click += async (_, _) => await ResumeConversationAsync(conversation);
-                rows.Children.Add(Beside(row, resume));
+                rows.Children.Add(Beside(row, Trailing(pin, resume)));
             }
         }
     }
@@ -237,6 +322,69 @@ internal sealed partial class MainWindow
         ToolTipService.SetToolTip(button, tip);
         button.Click += (_, _) => click();
         return button;
+    }
+
+    private static StackPanel Trailing(params UIElement[] buttons)
+    {
+        var panel = new StackPanel { Orientation = Orientation.Horizontal };
+        foreach (var button in buttons) panel.Children.Add(button);
+        return panel;
+    }
+
+    /// <summary>Pins or unpins a conversation of the list; a pane holding it shows the change.</summary>
+    private void PinConversation(string key, bool pinned)
+    {
+        if (pinned) _preferences.PinnedConversations.Add(key);
+        else _preferences.PinnedConversations.Remove(key);
+        foreach (var pane in _hosts.SelectMany(host => host.Panes).Where(pane => pane.ConversationKey == key)) pane.ShowPinned(pinned, pane.CanPin);
+        SaveSettings();
+        RefreshPanel();
+    }
+
+    /// <summary>The folder's mark: an emoji and a colour, both optional, as the folder wizard promises.</summary>
+    private Button FolderMarkButton(string folder)
+    {
+        var button = _theme.IconButton("\uE790", "Emoji and colour of this folder", 24, 10);
+        var emoji = new TextBox { PlaceholderText = "Emoji", MaxLength = 8, Text = _preferences.FolderEmoji.GetValueOrDefault(folder) ?? "" };
+        var colors = new ComboBox { PlaceholderText = "Colour", MinWidth = 160 };
+        colors.Items.Add("None");
+        foreach (var preset in TabColors.Presets) colors.Items.Add(preset.Name);
+        var current = TabColors.Presets.ToList().FindIndex(preset => preset.Id == _preferences.FolderColor.GetValueOrDefault(folder));
+        colors.SelectedIndex = current + 1;
+        var save = Theme.TextButton("Save", null);
+        var flyout = new Flyout { Content = new StackPanel { Spacing = 8, Children = { emoji, colors, save } } };
+        save.Click += (_, _) =>
+        {
+            if (emoji.Text.Trim() is { Length: > 0 } mark) _preferences.FolderEmoji[folder] = mark;
+            else _preferences.FolderEmoji.Remove(folder);
+            if (colors.SelectedIndex > 0) _preferences.FolderColor[folder] = TabColors.Presets[colors.SelectedIndex - 1].Id;
+            else _preferences.FolderColor.Remove(folder);
+            SaveSettings();
+            flyout.Hide();
+            foreach (var pane in _hosts.SelectMany(host => host.Panes)) pane.RefreshFolderMark();
+            RefreshPanel();
+        };
+        button.Flyout = flyout;
+        return button;
+    }
+
+    /// <summary>Up to five folders the history was busiest in over the last thirty days, most conversations first, none listed yet.</summary>
+    private List<string> SuggestedFolders(IReadOnlyCollection<string> listed)
+    {
+        if (_catalog is not { } catalog) return [];
+        try
+        {
+            return [.. catalog.FolderActivity(DateTimeOffset.UtcNow.AddDays(-30))
+                .GroupBy(item => FolderIdentity.Normalize(item.Folder), StringComparer.OrdinalIgnoreCase)
+                .Where(group => !PinnedFolders.Contains(listed, group.Key))
+                .OrderByDescending(group => group.Count()).ThenByDescending(group => group.Max(item => item.Updated))
+                .Take(5).Select(group => group.Key)];
+        }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            Diagnostics.Log("folder activity: " + error.Message);
+            return [];
+        }
     }
 
     private static Grid Beside(FrameworkElement main, FrameworkElement trailing)
@@ -419,9 +567,14 @@ internal sealed partial class MainWindow
         picker.FileTypeFilter.Add("*");
         WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
         if (await picker.PickSingleFolderAsync() is not { } picked) return;
+        AddFolder(picked.Path);
+    }
+
+    private void AddFolder(string folder)
+    {
         var folders = PinnedFolders.Clean(_preferences.Folders);
-        if (PinnedFolders.Contains(folders, picked.Path) || folders.Count >= Workspaces.MaxWorkspaces) return;
-        _preferences.Folders = PinnedFolders.Toggle(folders, picked.Path);
+        if (PinnedFolders.Contains(folders, folder) || folders.Count >= Workspaces.MaxWorkspaces) return;
+        _preferences.Folders = PinnedFolders.Toggle(folders, folder);
         SaveSettings();
         Regroup();
     }

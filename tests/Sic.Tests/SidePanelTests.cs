@@ -174,4 +174,20 @@ public class SidePanelTests
         Assert.True(FolderIdentity.Same(folder + Path.DirectorySeparatorChar, folder));
         Assert.False(FolderIdentity.Same("", ""));
     }
+
+    [Fact]
+    public void TheViewMenuWordsGroupAndSortAndFolderActivityGivesRecentFolders()
+    {
+        var now = new DateTimeOffset(2026, 12, 24, 12, 0, 0, TimeSpan.Zero);
+        Conversation[] all = [Talk("claude", "a", @"C:\work", now, "zebra"), Talk("codex", "b", @"C:\work", now.AddHours(-1), "apple")];
+        Assert.Equal((ConversationListing.ByFolder, ConversationListing.ByName), (ConversationListing.NormalizeGrouping("customtabs"), ConversationListing.NormalizeSort("alphabetical")));
+        var byName = ConversationGroups.Arrange(all, new HashSet<string>(), now, TimeZoneInfo.Utc, ConversationListing.Groupings[0], ConversationListing.Sorts[1]);
+        Assert.Equal(["b", "a"], Assert.Single(byName).Conversations.Select(c => c.SessionId));
+
+        var catalog = new ConversationCatalog(Path.Combine(Directory.CreateTempSubdirectory().FullName, "catalog.db"));
+        catalog.Upsert(Talk("claude", "a", @"C:\work", now));
+        catalog.Upsert(Talk("claude", "b", @"C:\old", now.AddDays(-40)));
+        catalog.Upsert(Talk("claude", "c", null, now));
+        Assert.Equal([(@"C:\work", now)], catalog.FolderActivity(now.AddDays(-30)));
+    }
 }
