@@ -16,6 +16,7 @@ using Sic.Core.Agents;
 using Sic.Core.Alerts;
 using Sic.Core.Appearance;
 using Sic.Core.Limits;
+using Sic.Core.Sessions;
 using Sic.Core.State;
 
 namespace Sic.App;
@@ -23,11 +24,16 @@ namespace Sic.App;
 internal sealed partial class MainWindow
 {
     private readonly StackPanel _rail = new() { Orientation = Orientation.Horizontal, Spacing = 18, Margin = new(12, 3, 12, 3) };
-    private DispatcherQueueTimer? _pulse;
+    private DispatcherQueueTimer? _pulse, _blink;
+    private bool _blinkDim;
     private FileSystemWatcher? _limitsWatcher;
     private DateTimeOffset? _lastRing;
     private GCHandle _playing;
     private int _ticks;
+    /// <summary>Set while a refresh of the readings is queued or running, so a burst of file events reads once.</summary>
+    private bool _limitsBusy;
+    /// <summary>The rollout each new Codex pane's session was learnt from, by pane id, for its context before the next index.</summary>
+    private readonly Dictionary<string, string> _rollouts = [];
 
     /// <summary>The status-line program Claude runs, shipped beside the executable.</summary>
     private static string StatusLineProgram => Path.Combine(AppContext.BaseDirectory, "SicTermStatusLine.exe");
@@ -42,21 +48,32 @@ internal sealed partial class MainWindow
         FileSystemEventHandler changed = (_, _) => DispatcherQueue.TryEnqueue(RefreshLimits);
         _limitsWatcher.Changed += changed;
         _limitsWatcher.Created += changed;
-        _limitsWatcher.Renamed += (_, _) => DispatcherQueue.TryEnqueue(RefreshLimits);
+        _limitsWatcher.Renamed += (_, args) => changed(_limitsWatcher, args);
         _limitsWatcher.EnableRaisingEvents = true;
         _pulse = DispatcherQueue.CreateTimer();
         _pulse.Interval = TimeSpan.FromSeconds(1);
         _pulse.Tick += (_, _) => Pulse();
         _pulse.Start();
+        // A tab that wants you blinks its dot, where motion is on.
+        _blink = DispatcherQueue.CreateTimer();
+        _blink.Interval = StateDots.BlinkHalf;
+        _blink.Tick += (_, _) =>
+        {
+            _blinkDim = !_blinkDim && MotionSetting.Resolve(_preferences.Motion);
+            foreach (var host in _hosts)
+                host.Dot.Opacity = _blinkDim && host.Presence is PaneState.Blocked or PaneState.Attention ? StateDots.BlinkDim : 1;
+        };
+        _blink.Start();
         RefreshLimits();
     }
 
-    /// <summary>The extra launch arguments that give Claude the status line writing back to this data folder.</summary>
-    private IReadOnlyList<string>? StatusLineArguments(string agentId, string folder)
+    /// <summary>The extra launch arguments that give Claude the status line writing back to this data folder,
+    /// keeping the user's own status line from the Claude home the pane runs with.</summary>
+    private IReadOnlyList<string>? StatusLineArguments(AgentDefinition agent, string folder)
     {
-        if (agentId != "claude") return null;
+        if (agent.Id != "claude") return null;
         var command = ClaudeStatusLine.Command(StatusLineProgram, _options.DataDirectory, ShortPath);
-        var json = ClaudeStatusLine.SettingsJson(command, ClaudeStatusLine.UserStatusLine(ClaudeStatusLine.Home(), folder));
+        var json = ClaudeStatusLine.SettingsJson(command, ClaudeStatusLine.UserStatusLine(agent.HistoryDirectory, folder));
         return ["--settings", ClaudeStatusLine.WriteSettings(_options.DataDirectory, json)];
     }
 
@@ -83,45 +100,89 @@ internal sealed partial class MainWindow
         if (++_ticks % 10 == 0) RefreshLimits();
     }
 
-    /// <summary>The rail's limits for each subscription, and each running agent pane's context.</summary>
-    private void RefreshLimits()
+    /// <summary>
+    /// The rail's limits for each subscription, and each running agent pane's context, read off the
+    /// window's thread; file events that come while a refresh is queued or running are read with it.
+    /// The ChatGPT plan's reading is written from the newest Codex rollout that records it, and its
+    /// row shows while a pane runs on that plan.
+    /// </summary>
+    private async void RefreshLimits()
     {
-        var now = DateTimeOffset.UtcNow;
-        _rail.Children.Clear();
-        foreach (var (name, reading) in new[] { ("Claude", ClaudeStatusLine.Read(_options.DataDirectory)), ("ChatGPT", ChatGptPlan.Read(_options.DataDirectory)) })
+        if (_limitsBusy) return;
+        _limitsBusy = true;
+        try
         {
-            if (reading is null) continue;
-            var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-            row.Children.Add(_theme.Caption(name));
-            AddWindow(row, "5h", reading.Session, UsageLimits.SessionLength, now);
-            AddWindow(row, "week", reading.Weekly, UsageLimits.WeeklyLength, now);
-            _rail.Children.Add(row);
-        }
-        foreach (var pane in _hosts.SelectMany(host => host.Panes))
-        {
-            if (!pane.IsRunning || pane.Descriptor.SessionId is not { } id) continue;
-            var agent = _agents.FirstOrDefault(known => known.Id == pane.Descriptor.AgentId);
-            try
+            await Task.Delay(200);
+            var now = DateTimeOffset.UtcNow;
+            var panes = _hosts.SelectMany(host => host.Panes).Where(pane => pane.IsRunning && pane.Descriptor.AgentId != "shell")
+                .Select(pane => (Pane: pane, Saved: pane.Descriptor, Agent: _agents.FirstOrDefault(known => known.Id == pane.Descriptor.AgentId),
+                    Since: pane.CurrentStart?.At ?? DateTimeOffset.MinValue,
+                    Rollout: pane.Descriptor.SessionId is { } id && pane.Descriptor.AgentId == "codex"
+                        ? _catalog?.GetHeader(TabLabels.Key("codex", id))?.SourcePath ?? _rollouts.GetValueOrDefault(pane.Descriptor.Id) : null))
+                .ToList();
+            var data = _options.DataDirectory;
+            var (claude, chatGpt, contexts) = await Task.Run(() =>
             {
-                pane.ShowContext(pane.Descriptor.AgentId switch
+                var readings = new List<(SessionPane Pane, ContextReading? Reading, bool OnPlan)>();
+                LimitReading? plan = null;
+                foreach (var (pane, saved, agent, since, rollout) in panes)
                 {
-                    "claude" => ClaudeStatusLine.ReadContext(_options.DataDirectory, id),
-                    "codex" when _catalog?.GetHeader(TabLabels.Key("codex", id)) is { } conversation => CodexContext.Read(id, conversation.SourcePath, now),
-                    "hermes" when agent is not null => HermesContext.Read(agent, id, now),
-                    "opencode" when agent is not null => OpenCodeContext.Read(agent, id, now),
-                    _ => pane.Context,
-                });
-            }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException)
+                    try
+                    {
+                        var id = saved.SessionId;
+                        var reading = saved.AgentId switch
+                        {
+                            "claude" => ClaudeStatusLine.ReadPaneContext(data, saved.Id, since) ?? (id is null ? null : ClaudeStatusLine.ReadContext(data, id)),
+                            "codex" when rollout is not null && id is not null => CodexContext.Read(id, rollout, now),
+                            "hermes" when agent is not null && id is not null => HermesContext.Read(agent, id, now),
+                            "opencode" when agent is not null && id is not null => OpenCodeContext.Read(agent, id, now),
+                            _ => pane.Context,
+                        };
+                        if (rollout is not null && CodexContext.ReadPlan(rollout, now) is { } measured && (plan is null || measured.ReadAt > plan.ReadAt)) plan = measured;
+                        var onPlan = saved.AgentId == "codex"
+                            || saved.AgentId == "hermes" && agent is not null && ((id is not null ? HermesContext.Provider(agent, id) : null) ?? ChatGptPlan.HermesConfiguredProvider(agent.HistoryDirectory)) == ChatGptPlan.HermesProvider
+                            || saved.AgentId == "opencode" && agent is not null && id is not null && OpenCodeHistoryReader.Provider(agent, id) == ChatGptPlan.OpenCodeProvider;
+                        readings.Add((pane, reading, onPlan));
+                    }
+                    catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException or Microsoft.Data.Sqlite.SqliteException)
+                    {
+                        Diagnostics.Log($"context of {saved.Id}: {error.Message}");
+                        readings.Add((pane, pane.Context, saved.AgentId == "codex"));
+                    }
+                }
+                if (plan is not null) ChatGptPlan.Write(data, plan);
+                return (ClaudeStatusLine.Read(data), readings.Any(each => each.OnPlan) ? ChatGptPlan.Read(data) : null, readings);
+            });
+            _rail.Children.Clear();
+            foreach (var (name, reading) in new[] { ("Claude", claude), ("ChatGPT", chatGpt) })
             {
-                Diagnostics.Log($"context of {pane.Descriptor.Id}: {error.Message}");
+                if (reading is null) continue;
+                var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+                row.Children.Add(_theme.Caption(name));
+                AddWindow(row, "5h", reading.Session, UsageLimits.SessionLength, now);
+                AddWindow(row, "week", reading.Weekly, UsageLimits.WeeklyLength, now);
+                _rail.Children.Add(row);
             }
+            foreach (var (pane, reading, _) in contexts)
+            {
+                pane.AgentProcess = reading?.AgentProcess ?? pane.AgentProcess;
+                pane.ShowContext(reading);
+            }
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            Diagnostics.Log("limits: " + error.Message);
+        }
+        finally
+        {
+            _limitsBusy = false;
         }
     }
 
     /// <summary>One window of a reading: a bar filled to its share, coloured by how it stands.</summary>
     private void AddWindow(Panel row, string label, LimitWindow? window, TimeSpan length, DateTimeOffset now)
     {
+        window = UsageLimits.Current(window, now);
         var state = UsageLimits.State(window, length, now);
         Brush fill = state switch
         {
@@ -162,11 +223,11 @@ internal sealed partial class MainWindow
         if (previous.IsAllocated) previous.Free();
     }
 
-    /// <summary>The next pane that wants the user, across the open tabs in strip order.</summary>
-    private void JumpToWanted(SessionPane from)
+    /// <summary>The next pane that wants the user, across the open tabs in strip order, after the one given, or from the start.</summary>
+    private void JumpToWanted(SessionPane? from)
     {
         var panes = _tabs.TabItems.OfType<TabViewItem>().SelectMany(item => ((TabHost)item.Tag).Panes).ToList();
-        if (WantedPanes.Next([.. panes.Select(pane => pane.PresenceState)], panes.IndexOf(from)) is not { } next) return;
+        if (WantedPanes.Next([.. panes.Select(pane => pane.PresenceState)], from is null ? -1 : panes.IndexOf(from)) is not { } next) return;
         _tabs.SelectedItem = HostOf(panes[next]).Item;
         Select(panes[next]);
         panes[next].FocusInput();

@@ -533,8 +533,10 @@ internal sealed partial class MainWindow
                 string? created = null;
                 try
                 {
-                    created = agent.Id == "codex"
-                        ? CodexSessions.FindCreated(agent, pane.Descriptor.WorkingDirectory, launched, held).MinBy(rollout => rollout.StartedAt)?.SessionId
+                    var rollout = agent.Id == "codex" ? CodexSessions.FindCreated(agent, pane.Descriptor.WorkingDirectory, launched, held).MinBy(rollout => rollout.StartedAt) : null;
+                    // The rollout gives the pane its context until the next index has the conversation.
+                    if (rollout is not null) _rollouts[pane.Descriptor.Id] = rollout.Path;
+                    created = agent.Id == "codex" ? rollout?.SessionId
                         : HermesHistoryReader.FindCreated(agent, pane.Descriptor.WorkingDirectory, launched)
                             .Where(conversation => !held.Contains(conversation.SessionId)).MinBy(conversation => conversation.StartedAt)?.SessionId;
                 }

@@ -36,6 +36,13 @@ public class LimitsAndPresenceTests
         ]);
         var codex = CodexContext.Read("s1", rollout, T0);
         Assert.Equal((50d, "gpt-5-codex"), (codex?.UsedPercent, codex?.Model));
+        Assert.Null(CodexContext.ReadPlan(rollout, T0));
+        File.AppendAllLines(rollout, [
+            """{"timestamp":"2026-12-24T10:00:00Z","type":"event_msg","payload":{"type":"token_count","rate_limits":{"primary":{"used_percent":12.5,"window_minutes":300,"resets_in_seconds":600},"secondary":{"used_percent":40,"resets_at":1767000000}}}}""",
+        ]);
+        var plan = CodexContext.ReadPlan(rollout, T0);
+        Assert.Equal((12.5, T0.AddMinutes(10)), (plan?.Session?.UsedPercent, plan?.Session?.ResetsAt));
+        Assert.Equal((40d, DateTimeOffset.FromUnixTimeSeconds(1767000000)), (plan?.Weekly?.UsedPercent, plan?.Weekly?.ResetsAt));
 
         var hermes = new AgentDefinition("hermes", "Hermes", "hermes", [], Directory.CreateTempSubdirectory().FullName);
         Execute(Path.Combine(hermes.HistoryDirectory, "state.db"),
@@ -66,6 +73,8 @@ public class LimitsAndPresenceTests
         Assert.Equal(LimitState.OnPace, UsageLimits.State(new LimitWindow(40, null), length, T0));
         Assert.Equal(LimitState.Near, UsageLimits.State(new LimitWindow(95, T0.AddMinutes(1)), length, T0));
         Assert.Equal(LimitState.Reached, UsageLimits.State(new LimitWindow(100, T0.AddHours(1)), length, T0));
+        Assert.Equal(LimitState.Unknown, UsageLimits.State(new LimitWindow(100, T0.AddMinutes(-1)), length, T0));
+        Assert.Null(UsageLimits.Current(new LimitWindow(100, T0), T0));
     }
 
     [Fact]

@@ -47,6 +47,25 @@ public sealed class StatusLineTests : IDisposable
     }
 
     [Fact]
+    public void AShareThatIsNoNumberIsLeftOutAndAPaneKeepsItsNewestSession()
+    {
+        var data = Path.Combine(_root, "data");
+        var (code, _) = Run(["--data-dir", data], Payload.Replace("\"used_percentage\":42", "\"used_percentage\":null"), Folder("unused"));
+        Assert.Equal(0, code);
+        Assert.Null(ClaudeStatusLine.Read(data)?.Session);
+        Assert.Equal(30, ClaudeStatusLine.ReadContext(data, Session)?.UsedPercent);
+
+        const string cleared = "9a1b2c3d-0000-4000-8000-000000000001";
+        var start = DateTimeOffset.UtcNow.AddMinutes(-1);
+        ClaudeStatusLine.Handle(Payload, data, start.AddSeconds(10), (_, _) => null, ("pane-1", 7));
+        ClaudeStatusLine.Handle(Payload.Replace(Session, cleared).Replace("\"used_percentage\":30", "\"used_percentage\":2"), data, start.AddSeconds(20), (_, _) => null, ("pane-1", 8));
+        ClaudeStatusLine.Handle(Payload, data, start.AddSeconds(30), (_, _) => null, ("pane-2", 9));
+        var newest = ClaudeStatusLine.ReadPaneContext(data, "pane-1", start);
+        Assert.Equal((cleared, 2d), (newest?.SessionId, newest?.UsedPercent));
+        Assert.Null(ClaudeStatusLine.ReadPaneContext(data, "pane-1", start.AddMinutes(5)));
+    }
+
+    [Fact]
     public void DataDirCountsOnlyAsTheFirstTwoArguments()
     {
         var fallback = Folder("fallback");

@@ -66,6 +66,22 @@ public static partial class ClaudeStatusLine {
 		}
 	}
 	/// <summary>
+	/// The newest reading the pane's status line wrote since <paramref name="since"/>, whichever
+	/// session it was for: a Claude pane changes session with /clear or /resume.
+	/// </summary>
+	public static ContextReading? ReadPaneContext(string dataDirectory, string pane, DateTimeOffset since) {
+		try {
+			if (!Directory.Exists(ContextFolder(dataDirectory))) return null;
+			return Directory.EnumerateFiles(ContextFolder(dataDirectory), "*.json")
+				.Select(ContextSessionOf).OfType<string>()
+				.Select(session => ReadContext(dataDirectory, session))
+				.Where(reading => reading?.Pane == pane && reading.ReadAt >= since)
+				.MaxBy(reading => reading!.ReadAt);
+		} catch (Exception e) when (e is IOException or UnauthorizedAccessException) {
+			return null;
+		}
+	}
+	/// <summary>
 	/// Deletes context files last written more than keep before now; with keep of one day, a file
 	/// written 25 hours earlier goes. A per-file IOException is ignored so one locked file does not
 	/// end the sweep, while a failure to list the folder ends it silently.

@@ -40,6 +40,33 @@ public static class CodexContext
     /// <summary>Returns context use, or <see langword="null" /> while the transcript has no token event.</summary>
     public static ContextReading? Read(string sessionId, string path, DateTimeOffset readAt)
     {
+        if (Tail(path) is not ({ } text, var start)) return null;
+        (long used, long? limit)? usage = null;
+        string? model = null;
+        // The scan runs newest first, so the first usage that parses and the first model found are
+        // the current ones. A token_count line that fails to parse leaves usage empty, so older
+        // lines are still tried.
+        foreach (var line in text.Split('\n').Reverse())
+        {
+            if (!usage.HasValue && line.Contains("\"token_count\"", StringComparison.Ordinal))
+                usage = Usage(line);
+            model ??= line.Contains("\"turn_context\"", StringComparison.Ordinal) ? TurnModel(line) : null;
+            if (usage.HasValue && model is not null) break;
+        }
+
+        // This runs only when the tail did not reach the file's start. The head read is capped at
+        // start bytes, so it never reaches past the tail.
+        model ??= start > 0 ? HeadModel(path, (int)Math.Min(HeadBytes, start)) : null;
+        if (model is null && usage is null) return null;
+        // A reading may hold only a model or only a usage; a percent needs both a token total and
+        // a window.
+        var percent = usage is { used: var used, limit: { } limit } ? UsedPercent(used, limit) : (double?)null;
+        return new ContextReading(sessionId, percent, usage?.limit, usage?.used, model, readAt);
+    }
+
+    /// <summary>The end of the transcript, from its first whole line, and where it starts; null when it cannot be read.</summary>
+    private static (string Text, long Start)? Tail(string path)
+    {
         string text;
         long start;
         try
@@ -63,28 +90,45 @@ public static class CodexContext
         {
             return null;
         }
+        return (text, start);
+    }
 
-        (long used, long? limit)? usage = null;
-        string? model = null;
-        // The scan runs newest first, so the first usage that parses and the first model found are
-        // the current ones. A token_count line that fails to parse leaves usage empty, so older
-        // lines are still tried.
+    /// <summary>
+    /// The ChatGPT plan's windows as Codex last recorded them: the newest token_count event's
+    /// rate_limits, primary the five-hour window and secondary the weekly one, each with its share
+    /// and its reset (resets_at in Unix seconds, or resets_in_seconds from the event's time).
+    /// Null while the transcript records none.
+    /// </summary>
+    public static LimitReading? ReadPlan(string path, DateTimeOffset readAt)
+    {
+        if (Tail(path) is not ({ } text, _)) return null;
         foreach (var line in text.Split('\n').Reverse())
         {
-            if (!usage.HasValue && line.Contains("\"token_count\"", StringComparison.Ordinal))
-                usage = Usage(line);
-            model ??= line.Contains("\"turn_context\"", StringComparison.Ordinal) ? TurnModel(line) : null;
-            if (usage.HasValue && model is not null) break;
+            if (!line.Contains("\"rate_limits\"", StringComparison.Ordinal)) continue;
+            try
+            {
+                using var document = JsonDocument.Parse(line);
+                var root = document.RootElement;
+                if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("payload", out var payload) || Text(payload, "type") != "token_count"
+                    || !payload.TryGetProperty("rate_limits", out var limits) || limits.ValueKind != JsonValueKind.Object) continue;
+                var at = DateTimeOffset.TryParse(Text(root, "timestamp"), System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.AssumeUniversal, out var stamp) ? stamp : readAt;
+                LimitWindow? Window(string name)
+                {
+                    if (!limits.TryGetProperty(name, out var window) || window.ValueKind != JsonValueKind.Object
+                        || !window.TryGetProperty("used_percent", out var used) || used.ValueKind != JsonValueKind.Number) return null;
+                    DateTimeOffset? resets = Integer(window, "resets_at") is { } seconds ? DateTimeOffset.FromUnixTimeSeconds(seconds)
+                        : Integer(window, "resets_in_seconds") is { } after ? at.AddSeconds(after) : null;
+                    return new LimitWindow(Math.Clamp(used.GetDouble(), 0d, 100d), resets);
+                }
+                LimitWindow? session = Window("primary"), weekly = Window("secondary");
+                if (session is not null || weekly is not null) return new LimitReading(session, weekly, readAt);
+            }
+            catch (JsonException)
+            {
+            }
         }
-
-        // This runs only when the tail did not reach the file's start. The head read is capped at
-        // start bytes, so it never reaches past the tail.
-        model ??= start > 0 ? HeadModel(path, (int)Math.Min(HeadBytes, start)) : null;
-        if (model is null && usage is null) return null;
-        // A reading may hold only a model or only a usage; a percent needs both a token total and
-        // a window.
-        var percent = usage is { used: var used, limit: { } limit } ? UsedPercent(used, limit) : (double?)null;
-        return new ContextReading(sessionId, percent, usage?.limit, usage?.used, model, readAt);
+        return null;
     }
 
     private static string? HeadModel(string path, int bytes)

@@ -37,7 +37,7 @@ public static class UsageLimits
     static LimitWindow? Window(JsonElement limits, string name)
     {
         if (!limits.TryGetProperty(name, out var window) || window.ValueKind != JsonValueKind.Object
-            || !window.TryGetProperty("used_percentage", out var used) || !used.TryGetDouble(out var percent)) return null;
+            || !window.TryGetProperty("used_percentage", out var used) || used.ValueKind != JsonValueKind.Number || !used.TryGetDouble(out var percent)) return null;
         DateTimeOffset? resets = window.TryGetProperty("resets_at", out var at) && at.ValueKind == JsonValueKind.Number && at.TryGetInt64(out var seconds)
             ? DateTimeOffset.FromUnixTimeSeconds(seconds) : null;
         return new LimitWindow(Math.Clamp(percent, 0d, 100d), resets);
@@ -51,17 +51,21 @@ public static class UsageLimits
 
     /// <summary>
     /// How a window stands: Reached at 100%, Near from <see cref="NearPercent"/>, Ahead when more
-    /// is used than the share of the window's time that has passed, else OnPace; Unknown without a window.
+    /// is used than the share of the window's time that has passed, else OnPace; Unknown without a
+    /// current window.
     /// </summary>
     public static LimitState State(LimitWindow? window, TimeSpan length, DateTimeOffset now)
     {
-        if (window is null) return LimitState.Unknown;
+        if (Current(window, now) is null) return LimitState.Unknown;
         if (window.UsedPercent >= 100) return LimitState.Reached;
         if (window.UsedPercent >= NearPercent) return LimitState.Near;
         if (window.ResetsAt is not { } resets) return LimitState.OnPace;
         var passed = Math.Clamp(1 - (resets - now) / length, 0, 1);
         return window.UsedPercent > passed * 100 ? LimitState.Ahead : LimitState.OnPace;
     }
+
+    /// <summary>The window while it lasts; null once its reset has passed, when its share no longer holds.</summary>
+    public static LimitWindow? Current(LimitWindow? window, DateTimeOffset now) => window?.ResetsAt <= now ? null : window;
 
     public static string Serialize(LimitReading reading) => JsonSerializer.Serialize(reading);
 
