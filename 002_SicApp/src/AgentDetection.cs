@@ -92,6 +92,17 @@ internal static class AgentDetection
             ?? new List<DetectedAgent>();
     }
 
+    /// <summary>An agent the probe did not find on PATH is found where its installer puts it (SetupCatalog.KnownProgram).</summary>
+    internal static IReadOnlyList<DetectedAgent> WithKnownPrograms(IReadOnlyList<DetectedAgent> detected, Func<string, bool> exists) =>
+        [.. detected.Select(found => !found.Available && KnownProgram(found.Id) is { } known && exists(known) ? found with { Available = true, Path = known } : found)];
+
+    /// <summary>The agent as it starts: from its known install folder when that is where it was found.</summary>
+    internal static AgentDefinition Launchable(AgentDefinition agent, IReadOnlyList<DetectedAgent> detected) =>
+        KnownProgram(agent.Id) is { } known && detected.Any(found => found.Id == agent.Id && found.Path == known) ? agent with { Executable = known } : agent;
+
+    private static string? KnownProgram(string id) => SetupCatalog.KnownProgram(id, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+
     /// <summary>Single-quote a literal for PowerShell without escaping broader command characters.</summary>
     internal static string SingleQuote(string text) =>
         "'" + Regex.Replace(text, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";

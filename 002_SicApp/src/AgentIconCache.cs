@@ -46,6 +46,34 @@ sealed class AgentIconCache(string directory)
     /// </summary>
     private readonly Dictionary<string, bool> _framesOnDisk = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>
+    /// An installed packaged app's tile logo, read from its manifest's VisualElements: the scaled
+    /// Square44x44Logo file, its unplated form where the package ships one, and the tile's
+    /// background colour; null when the app is not installed or has none.
+    /// </summary>
+    internal static PackagedAppLogo? PackagedLogo(string name)
+    {
+        try
+        {
+            var package = new Windows.Management.Deployment.PackageManager().FindPackagesForUser("").FirstOrDefault(each => each.Id.Name == name);
+            if (package is null) return null;
+            var folder = package.InstalledPath;
+            var visual = System.Xml.Linq.XDocument.Load(Path.Combine(folder, "AppxManifest.xml")).Descendants()
+                .FirstOrDefault(element => element.Name.LocalName == "VisualElements");
+            if (visual?.Attribute("Square44x44Logo")?.Value is not { } logo) return null;
+            var stem = Path.Combine(folder, Path.ChangeExtension(logo, null));
+            string? Find(string pattern) => Directory.Exists(Path.GetDirectoryName(stem))
+                ? Directory.EnumerateFiles(Path.GetDirectoryName(stem)!, Path.GetFileName(stem) + pattern).Order().LastOrDefault() : null;
+            return new PackagedAppLogo(Find(".scale-*.png") ?? Path.Combine(folder, logo), visual.Attribute("BackgroundColor")?.Value ?? "",
+                Find(".targetsize-*_altform-unplated.png"));
+        }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            Diagnostics.Log($"packaged app {name}: {error.Message}");
+            return null;
+        }
+    }
+
     /// <summary>The path of the written frame at about the requested size, or null if there isn't
     /// one; a request of 16px or less reads the 32px frame.</summary>
     internal string? FramePath(string id, double size)

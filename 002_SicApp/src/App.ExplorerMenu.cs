@@ -45,7 +45,8 @@ internal static class ExplorerMenuRegistration
     {
         if (WithoutIdentity || RuntimeInformation.OSArchitecture != Architecture.X64) return false;
         var directory = Path.GetDirectoryName(executablePath)!;
-        return File.Exists(Path.Combine(directory, "SicTerm.Identity.msix")) &&
+        // The identity package counts only when it is signed by the publisher it names.
+        return ExplorerCommandProbe.PackageSignedBy(directory, ExplorerMenu.PackagePublisher) == true &&
                File.Exists(Path.Combine(directory, "SicExplorerCommand.dll"));
     }
 

@@ -303,7 +303,7 @@ internal sealed partial class MainWindow
                 var row = Row(conversation.Title, $"{Theme.AgentName(conversation.AgentId)} · {where} · {Paths.RelativeTime(conversation.UpdatedAt)}",
                     () => Preview(conversation));
                 var pinned = _preferences.PinnedConversations.Contains(conversation.Key);
-                var pin = _theme.IconButton(pinned ? "\uE77A" : "\uE840", pinned ? "Unpin" : "Pin to the top of Sessions", 24, 10);
+                var pin = _theme.IconButton(pinned ? Theme.UnpinGlyph : Theme.PinGlyph, pinned ? "Unpin" : "Pin to the top of Sessions", 24, 10);
                 pin.Click += (_, _) => PinConversation(conversation.Key, !pinned);
                 var resume = _theme.IconButton("\uE768", "Resume", 24, 10);
                 resume.Click += async (_, _) => await ResumeConversationAsync(conversation);

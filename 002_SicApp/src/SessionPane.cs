@@ -317,7 +317,7 @@ internal sealed class SessionPane : Grid, IAsyncDisposable
 		{
 			_pinButton.Content = _pinShown
 				? PinMark.Create(_chrome.HeaderInk, 11)
-				: Theme.Icon("\uE840", 11, _chrome.HeaderInk);
+				: Theme.Icon(Theme.PinGlyph, 11, _chrome.HeaderInk);
 			_pinDrawn = (_pinShown, _chrome.HeaderInk);
 			AutomationProperties.SetName(_pinButton, _pinShown ? "Unpin pane" : "Pin pane");
 		}
@@ -681,7 +681,7 @@ internal sealed class SessionPane : Grid, IAsyncDisposable
 	private ToggleMenuFlyoutItem KeepEvenItem()
 	{
 		var item = new ToggleMenuFlyoutItem { Text = "Keep panes even", IsChecked = KeepEven };
-		ToolTipService.SetToolTip(item, "Every pane the same share of the tab, kept so through splits and closes; dragging a divider turns it off");
+		ToolTipService.SetToolTip(item, Theme.KeepEvenTip);
 		item.Click += (_, _) => KeepEvenRequested?.Invoke(this, item.IsChecked);
 		return item;
 	}
@@ -1608,12 +1608,12 @@ internal sealed class SessionPane : Grid, IAsyncDisposable
 		var pinnable = CanPin;
 		// The label reads "Unpin" only when the pane is pinnable and pinned.
 		var pinned = pinnable && IsPinned;
-		AddItem(menu, pinned ? "Unpin pane" : "Pin pane", pinned ? "\uE77A" : "\uE840", pinnable, () =>
+		AddItem(menu, pinned ? "Unpin pane" : "Pin pane", pinned ? Theme.UnpinGlyph : Theme.PinGlyph, pinnable, () =>
 		{
 			PinRequested?.Invoke(this);
 			return Task.CompletedTask;
 		});
-		AddItem(menu, "Pin and close pane", "\uE840", pinnable, () =>
+		AddItem(menu, "Pin and close pane", Theme.PinGlyph, pinnable, () =>
 		{
 			PinAndCloseRequested?.Invoke(this);
 			return Task.CompletedTask;

@@ -116,11 +116,15 @@ internal sealed class SettingsWindow : Window
     {
         page.Children.Add(Choice("Close and minimize", CloseAndMinimize.Choices.Select(choice => (choice, CloseAndMinimize.Label(choice))),
             CloseAndMinimize.Normalize(Preferences.CloseAndMinimize), choice => { Preferences.CloseAndMinimize = choice; return Changed(); }));
-        page.Children.Add(Toggle("Start SicTerm when you sign in", StartupRegistration.IsOn(), on =>
+        var signInStatus = _theme.Tertiary("");
+        var signIn = (StackPanel)Toggle("Start SicTerm when you sign in", StartupRegistration.IsOn(), on =>
         {
-            StartupRegistration.Set(on);
+            try { StartupRegistration.Set(on); signInStatus.Text = ""; }
+            catch (Exception error) when (error is UnauthorizedAccessException or IOException or System.Security.SecurityException) { signInStatus.Text = error.Message; }
             return Task.CompletedTask;
-        }));
+        });
+        signIn.Children.Add(signInStatus);
+        page.Children.Add(signIn);
         var menuStatus = _theme.Tertiary("");
         var menu = (StackPanel)Toggle("Open folders from the Explorer menu", ExplorerMenuRegistration.Mode() != ExplorerMenuMode.None, async on =>
         {
@@ -160,7 +164,7 @@ internal sealed class SettingsWindow : Window
             }
         }
         var themes = new ContentControl();
-        void ShowThemes() => themes.Content = Choice("Theme", ThemeCatalog.All.Select(theme => (theme.Id, theme.Name)), ThemeCatalog.Normalize(Preferences.Theme),
+        void ShowThemes() => themes.Content = Choice("Theme", ThemeCatalog.All.Select(theme => (theme.Id, theme.Name + (ThemeCatalog.IsBuiltIn(theme.Id) ? "" : " · yours"))), ThemeCatalog.Normalize(Preferences.Theme),
             id => { Preferences.Theme = id; return Changed(); }, "Your own themes: .json files in " + _main.ThemesFolder);
         ShowThemes();
         var reload = Theme.TextButton("Read my themes again", _main.ThemesFolder);
@@ -176,19 +180,23 @@ internal sealed class SettingsWindow : Window
         page.Children.Add(themes);
         page.Children.Add(reload);
         page.Children.Add(problems);
-        page.Children.Add(Choice("Window chrome", new[] { ChromeStyle.Solid, ChromeStyle.Frosted, ChromeStyle.Clear }.Select(style => (style, ChromeStyle.Label(style))),
+        page.Children.Add(Choice("Window chrome", ChromeStyle.Choices.Select(style => (style, ChromeStyle.Label(style))),
             ChromeStyle.Normalize(Preferences.Chrome), style => { Preferences.Chrome = style; return Changed(); }));
-        page.Children.Add(Choice("Motion", new[] { MotionSetting.On, MotionSetting.Off }.Select(motion => (motion, MotionSetting.Label(motion))),
+        page.Children.Add(Choice("Motion", MotionSetting.Choices.Select(motion => (motion, MotionSetting.Label(motion))),
             MotionSetting.Normalize(Preferences.Motion), motion => { Preferences.Motion = motion; return Changed(); }));
-        page.Children.Add(Choice("Tab bar", new[] { TabBarSide.Top, TabBarSide.Bottom }.Select(side => (side, TabBarSide.Label(side))),
+        page.Children.Add(Choice("Tab bar", TabBarSide.Choices.Select(side => (side, TabBarSide.Label(side))),
             TabBarSide.Normalize(Preferences.TabBar), side => { Preferences.TabBar = side; return Changed(); }));
         page.Children.Add(Number("Pane border width", PaneBorder.Clamp(Preferences.PaneBorderWidth), PaneBorder.Min, PaneBorder.Max,
             width => { Preferences.PaneBorderWidth = PaneBorder.Clamp(width); return Changed(); }));
-        page.Children.Add(Choice("Pane border colour", TabColors.Presets.Select(preset => (preset.Id, preset.Name)).Prepend((TabColors.None, "The theme's accent")),
+        page.Children.Add(Choice("Pane border colour", TabColors.Presets.Concat(TabColors.ThemeRoles).Select(preset => (preset.Id, TabColors.IsThemeRole(preset.Id) ? preset.Name + " (theme)" : preset.Name))
+            .Concat(Preferences.RecentTabColors.Where(TabColors.IsCustom).Select(color => (color, "#" + color))).Prepend((TabColors.None, "The theme's accent")),
             PaneBorder.NormalizeColor(Preferences.PaneBorder ?? Preferences.PaneBorderColor) ?? TabColors.None,
             color => { Preferences.PaneBorder = color; return Changed(); }));
-        page.Children.Add(Number("Zoomed pane size (%)", PaneZoom.Clamp(Preferences.PaneZoomPercent), PaneZoom.MinPercent, PaneZoom.MaxPercent,
-            percent => { Preferences.PaneZoomPercent = PaneZoom.Clamp(percent); return Changed(); }));
+        var zoom = _theme.Tertiary(PaneZoom.PercentLabel(Preferences.PaneZoomPercent));
+        var zoomRow = (StackPanel)Number("Zoomed pane size (%)", PaneZoom.Clamp(Preferences.PaneZoomPercent), PaneZoom.MinPercent, PaneZoom.MaxPercent,
+            percent => { Preferences.PaneZoomPercent = PaneZoom.Clamp(percent); zoom.Text = PaneZoom.PercentLabel(percent); return Changed(); });
+        zoomRow.Children.Add(zoom);
+        page.Children.Add(zoomRow);
         page.Children.Add(Choice("App icon", AppIcon.All.Select(option => (option.Id, option.Title)), AppIcon.Normalize(Preferences.AppIcon),
             id => { Preferences.AppIcon = id; return Changed(); }, AppIcon.Find(Preferences.AppIcon).Note));
     }
@@ -217,9 +225,11 @@ internal sealed class SettingsWindow : Window
 
     private async Task AgentsAsync(StackPanel page)
     {
-        var on = _main.Agents.Where(agent => agent.IsOn).Select(agent => (agent.Id, agent.Name)).Append(("shell", "PowerShell"));
-        page.Children.Add(Choice("New panes start", on, Preferences.PreferredAgent, id => { Preferences.PreferredAgent = id; return Changed(); }));
-        var again = Theme.TextButton("Look for agents again", "Find the agents installed since SicTerm started");
+        var on = _main.Agents.Where(agent => agent.IsOn).Select(agent => (agent.Id, agent.Name)).Append(("shell", "PowerShell")).ToList();
+        // A preferred agent that is off starts PowerShell, and the choice says so.
+        var preferred = on.Any(choice => choice.Item1 == Preferences.PreferredAgent) ? Preferences.PreferredAgent : "shell";
+        page.Children.Add(Choice("New panes start", on, preferred, id => { Preferences.PreferredAgent = id; return Changed(); }));
+        var again = Theme.IconTextButton("\uE72C", "Look for agents again", "Find the agents installed since SicTerm started");
         again.Click += async (_, _) => { await _main.DetectAgainAsync(); Show(SettingsTabs.Agents); };
         page.Children.Add(again);
         if (PowerShellLocator.FindPowerShell7() is null && SetupCatalog.Item(SetupCatalog.PowerShell) is { } powerShell)
@@ -238,7 +248,20 @@ internal sealed class SettingsWindow : Window
             {
                 row.Children.Add(_theme.Tertiary(item.Line));
                 row.Children.Add(_main.InstallButton(item));
+                row.Children.Add(_theme.Tertiary(agent.Id == "opencode" ? SetupCatalog.NodeFootnote : SetupCatalog.PopupFootnote));
             }
+            // The command it starts with and its icon, as the user sets them.
+            row.Children.Add(Text("Command", agent.Executable, async command =>
+            {
+                if (command.Trim() is not { Length: > 0 } trimmed) return "A command is needed.";
+                await _main.SaveAgentAsync(agent with { Executable = trimmed });
+                return null;
+            }));
+            row.Children.Add(Text("Icon", agent.Icon ?? "", async icon =>
+            {
+                await _main.SaveAgentAsync(agent with { Icon = icon.Trim() is { Length: > 0 } path ? path : null });
+                return null;
+            }, "A picture file; empty for the agent's own."));
             if (agent.Id == "claude" && found is { Available: true } && !MainWindow.ClaudeOnPath())
             {
                 var notice = _theme.Tertiary(SetupCatalog.ClaudeOffPathNotice);
@@ -249,6 +272,24 @@ internal sealed class SettingsWindow : Window
             }
             page.Children.Add(row);
         }
+        // The user's own agent: a name and the command that starts it.
+        var name = new TextBox { PlaceholderText = "Name", MinWidth = 200 };
+        var command = new TextBox { PlaceholderText = "Command", MinWidth = 200 };
+        var addAgent = Theme.TextButton("Add agent", "An agent of your own, started by its command in new panes");
+        var problem = _theme.Tertiary("");
+        addAgent.Click += async (_, _) =>
+        {
+            var id = new string(name.Text.ToLowerInvariant().Where(char.IsAsciiLetterOrDigit).ToArray());
+            if (id.Length == 0 || command.Text.Trim().Length == 0 || id == "shell" || _main.Agents.Any(agent => agent.Id == id))
+            {
+                problem.Text = "A new name of letters or digits, and a command, are needed.";
+                return;
+            }
+            await _main.SaveAgentAsync(new AgentDefinition(id, name.Text.Trim(), command.Text.Trim(), [], ""));
+            Show(SettingsTabs.Agents);
+        };
+        page.Children.Add(Row("Your own agent", new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { name, command, addAgent } }));
+        page.Children.Add(problem);
         await Task.CompletedTask;
     }
 

@@ -87,7 +87,7 @@ internal sealed record StartupOptions(
             case "--without-identity": common = true; break;
             // The enum parse sits in the guard, so an unrecognised name fails the case and reaches
             // default, which throws.
-            case "--setup-gaps" when index + 1 < arguments.Length && Enum.TryParse<SetupGap>(arguments[index + 1], ignoreCase: true, out var named):
+            case "--setup-gaps" when index + 1 < arguments.Length && Enum.TryParse<SetupGap>(arguments[index + 1], ignoreCase: true, out var named) && Enum.IsDefined(named):
                 setupGaps = named; index++; break;
             case "--open" when index + 1 < arguments.Length: openDirectory = Path.GetFullPath(arguments[++index]); break;
             case "--agent" when index + 1 < arguments.Length: agent = arguments[++index]; break;

@@ -25,7 +25,10 @@ internal static class StartupRegistration
         using var approved = Registry.CurrentUser.OpenSubKey(RunAtStartup.ApprovedKey, writable: true);
         approved?.DeleteValue(RunAtStartup.ValueName, throwOnMissingValue: false);
         if (on) run.SetValue(RunAtStartup.ValueName, RunAtStartup.Command(Environment.ProcessPath!));
-        else run.DeleteValue(RunAtStartup.ValueName, throwOnMissingValue: false);
+        // Switching off removes the entry only when it starts this executable, not another install's.
+        else if (run.GetValue(RunAtStartup.ValueName) is string command
+            && string.Equals(RunAtStartup.ExecutableOf(command), Environment.ProcessPath, StringComparison.OrdinalIgnoreCase))
+            run.DeleteValue(RunAtStartup.ValueName, throwOnMissingValue: false);
     }
 
     /// <summary>Removes the Run entry and its Task Manager flag when they start this executable;

@@ -90,6 +90,24 @@ public class SettingsTests
     }
 
     [Fact]
+    public void AnAgentOffPathIsFoundInItsInstallFolderAndCustomTabColoursAreKept()
+    {
+        var profile = Directory.CreateTempSubdirectory().FullName;
+        var known = SetupCatalog.KnownProgram("claude", profile, Path.Combine(profile, "AppData", "Local"))!;
+        Directory.CreateDirectory(Path.GetDirectoryName(known)!);
+        File.WriteAllText(known, "");
+        Assert.Equal(Path.Combine(SetupCatalog.ClaudeFolder(profile), "claude.exe"), known);
+        Assert.Null(PathList.Find("claude.exe", @"C:\Windows"));
+        Assert.True(File.Exists(known));
+        Assert.Null(SetupCatalog.KnownProgram("hermes", profile, profile));
+
+        Assert.True(TabColors.IsCustom("1a2B3c") && TabColors.IsValid("theme-red") && !TabColors.IsValid("theme-mauve") && !TabColors.IsCustom("12345G"));
+        Assert.Equal("1A2B3C", TabColors.Normalize("1a2B3c"));
+        Assert.Equal(["00FF00", "FF0000"], TabColors.Remember(["ff0000", "00FF00"], "00ff00"));
+        Assert.Throws<ArgumentException>(() => TabColors.Remember([], "red"));
+    }
+
+    [Fact]
     public void PathFoldersAreFoundAndAddedOnce()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
