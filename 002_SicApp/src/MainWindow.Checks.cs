@@ -52,8 +52,10 @@ internal sealed partial class MainWindow
         // What the renderer sends reaches the shell, which answers with its console's size.
         await terminal.SendFromRendererAsync("Write-Output ('sic-size ' + [Console]::WindowWidth + 'x' + [Console]::WindowHeight)\r");
         Stage("typed-input", await Within(async () => (await terminal.ReadScreenAsync()).Contains("sic-size ", StringComparison.Ordinal)));
-        var screen = await terminal.ReadScreenAsync();
-        var console = screen.Split('\n').Select(line => line.Trim()).LastOrDefault(line => line.StartsWith("sic-size ", StringComparison.Ordinal));
+        // The echoed command holds the words too: the answer is the line that starts with them.
+        string? console = null;
+        await Within(async () => (console = (await terminal.ReadScreenAsync()).Split('\n').Select(line => line.Trim())
+            .LastOrDefault(line => line.StartsWith("sic-size ", StringComparison.Ordinal))) is not null);
         (columns, rows) = await terminal.GetDimensionsAsync();
         readings["console"] = console;
         Stage("size", console == $"sic-size {columns}x{rows}");

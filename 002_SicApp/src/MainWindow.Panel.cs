@@ -623,7 +623,7 @@ internal sealed partial class MainWindow
                 foreach (var workspace in _open.Values) workspace.Parked.Remove(item);
                 _tabs.TabItems.Add(item);
             }
-            else AddTab(tab);
+            else foreach (var pane in AddTab(tab).Panes.Where(pane => !pane.IsRunning)) ShowConversation(pane);
         }
         _switching = false;
         if (_tabs.TabItems.Count == 0) AddNewTab(target.Home ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
