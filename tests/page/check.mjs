@@ -26,8 +26,8 @@ try {
   if (result.row !== 1 || result.column !== 6) failures.push(`position of the text: row ${result.row}, column ${result.column}`);
   if (!result.ready || result.ready.columns !== result.dimensions.columns || result.ready.rows < 1) failures.push('ready: ' + JSON.stringify(result.ready));
 
-  // Program status, a key, find with copy on select, cells after a wide character, and a picture
-  // placed where the text before it left the cursor.
+  // Program status, a key, find with copy on select, cells after a wide character, and pictures,
+  // PNG and raw pixels, placed where the text before them left the cursor.
   const more = await page.evaluate(async () => {
     const posted = type => window.posted.filter(message => message.type === type);
     await window.sic.render('\x1b]9;5;state=working:progress=40\x07');
@@ -41,14 +41,19 @@ try {
     await window.sic.render('\r\nab');
     window.fromApp({ data: { type: 'kitty-image', id: 1, key: 1, columns: 2, rows: 1, format: 100, width: 0, height: 0, data: 'iVBORw0KGgo=' } });
     await window.sic.render('cd');
+    // Raw RGB pixels land at the cursor as the PNG did: two cells to its right past 'cd', on its row.
+    window.fromApp({ data: { type: 'kitty-image', id: 2, key: 2, columns: 2, rows: 1, format: 24, width: 2, height: 2, data: btoa('\xc8'.repeat(12)) } });
+    await window.sic.render('');
     const shown = window.sic.petImages().shown;
-    return { status, keyed, findCopied, cells, shown, after: window.sic.columnOf('cd'), row: window.sic.rowOf('cd') };
+    const [png, raw] = ['#images img', '#images canvas'].map(selector => document.querySelector(selector).getBoundingClientRect());
+    const rawPlaced = raw.top === png.top && Math.abs(raw.left - png.left - 2 * png.width) < 0.5 && raw.width === png.width;
+    return { status, keyed, findCopied, cells, shown, rawPlaced, after: window.sic.columnOf('cd'), row: window.sic.rowOf('cd') };
   });
   if (more.status.join() !== 'state=working:progress=40') failures.push('program status: ' + JSON.stringify(more.status));
   if (!more.keyed) failures.push('key a: not posted as input');
   if (more.findCopied) failures.push('find copied its match');
   if (more.cells !== 3) failures.push('columnOf after a wide character: ' + more.cells);
-  if (more.shown.join() !== '1' || more.row !== 1 || more.after !== 4) failures.push('picture: ' + JSON.stringify(more));
+  if (more.shown.join() !== '1,2' || more.row !== 1 || more.after !== 4 || !more.rawPlaced) failures.push('picture: ' + JSON.stringify(more));
   if (failures.length > 0) { console.error(failures.join('\n')); process.exitCode = 1; }
   else console.log(`terminal page ok: ${result.dimensions.columns}x${result.dimensions.rows}`);
 } finally {
