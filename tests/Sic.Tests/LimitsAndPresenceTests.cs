@@ -40,8 +40,9 @@ public class LimitsAndPresenceTests
         File.AppendAllLines(rollout, [
             """{"timestamp":"2026-12-24T10:00:00Z","type":"event_msg","payload":{"type":"token_count","rate_limits":{"primary":{"used_percent":12.5,"window_minutes":300,"resets_in_seconds":600},"secondary":{"used_percent":40,"resets_at":1767000000}}}}""",
         ]);
-        var plan = CodexContext.ReadPlan(rollout, T0);
-        Assert.Equal((12.5, T0.AddMinutes(10)), (plan?.Session?.UsedPercent, plan?.Session?.ResetsAt));
+        // Read two days on, the reading keeps its line's time, so a newer rollout's reading wins.
+        var plan = CodexContext.ReadPlan(rollout, T0.AddDays(2));
+        Assert.Equal((12.5, T0.AddMinutes(10), T0), (plan?.Session?.UsedPercent, plan?.Session?.ResetsAt, plan?.ReadAt));
         Assert.Equal((40d, DateTimeOffset.FromUnixTimeSeconds(1767000000)), (plan?.Weekly?.UsedPercent, plan?.Weekly?.ResetsAt));
 
         var hermes = new AgentDefinition("hermes", "Hermes", "hermes", [], Directory.CreateTempSubdirectory().FullName);

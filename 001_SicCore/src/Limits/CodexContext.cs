@@ -96,8 +96,8 @@ public static class CodexContext
     /// <summary>
     /// The ChatGPT plan's windows as Codex last recorded them: the newest token_count event's
     /// rate_limits, primary the five-hour window and secondary the weekly one, each with its share
-    /// and its reset (resets_at in Unix seconds, or resets_in_seconds from the event's time).
-    /// Null while the transcript records none.
+    /// and its reset (resets_at in Unix seconds, or resets_in_seconds from the event's time), read
+    /// at the event's time (readAt when the line has none). Null while the transcript records none.
     /// </summary>
     public static LimitReading? ReadPlan(string path, DateTimeOffset readAt)
     {
@@ -122,7 +122,7 @@ public static class CodexContext
                     return new LimitWindow(Math.Clamp(used.GetDouble(), 0d, 100d), resets);
                 }
                 LimitWindow? session = Window("primary"), weekly = Window("secondary");
-                if (session is not null || weekly is not null) return new LimitReading(session, weekly, readAt);
+                if (session is not null || weekly is not null) return new LimitReading(session, weekly, at);
             }
             catch (JsonException)
             {
