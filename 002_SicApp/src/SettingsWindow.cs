@@ -250,16 +250,18 @@ internal sealed class SettingsWindow : Window
                 row.Children.Add(_main.InstallButton(item));
                 row.Children.Add(_theme.Tertiary(agent.Id == "opencode" ? SetupCatalog.NodeFootnote : SetupCatalog.PopupFootnote));
             }
-            // The command it starts with and its icon, as the user sets them.
+            // The command it starts with and its icon, as the user sets them: a change is saved onto the agent as it is now.
+            AgentDefinition? Now() => _main.Agents.FirstOrDefault(known => known.Id == agent.Id);
             row.Children.Add(Text("Command", agent.Executable, async command =>
             {
                 if (command.Trim() is not { Length: > 0 } trimmed) return "A command is needed.";
-                await _main.SaveAgentAsync(agent with { Executable = trimmed });
+                if (Now() is { } now && now.Executable != trimmed) await _main.SaveAgentAsync(now with { Executable = trimmed });
                 return null;
             }));
             row.Children.Add(Text("Icon", agent.Icon ?? "", async icon =>
             {
-                await _main.SaveAgentAsync(agent with { Icon = icon.Trim() is { Length: > 0 } path ? path : null });
+                var path = icon.Trim() is { Length: > 0 } given ? given : null;
+                if (Now() is { } now && now.Icon != path) await _main.SaveAgentAsync(now with { Icon = path });
                 return null;
             }, "A picture file; empty for the agent's own."));
             if (agent.Id == "claude" && found is { Available: true } && !MainWindow.ClaudeOnPath())
