@@ -54,9 +54,12 @@ internal static class ExplorerCommandProbe
         // The previous value is restored in finally; a null previous removes the variable again.
         var previous = Environment.GetEnvironmentVariable(KeyVariable);
         Environment.SetEnvironmentVariable(KeyVariable, menuKey);
-        var library = NativeLibrary.Load(dllPath);
+        IntPtr library = 0;
+        IClassFactory? factory = null;
+        IExplorerCommand? command = null;
         try
         {
+            library = NativeLibrary.Load(dllPath);
             var export = NativeLibrary.GetExport(library, "DllGetClassObject");
             var dllGetClassObject = Marshal.GetDelegateForFunctionPointer<DllGetClassObject>(export);
 
@@ -65,24 +68,23 @@ internal static class ExplorerCommandProbe
             Marshal.ThrowExceptionForHR(dllGetClassObject(ref clsid, ref factoryId, out var factoryPtr));
             // The runtime wrapper takes its own reference, so the one handed out by the export is
             // released immediately to keep the count balanced.
-            var factory = (IClassFactory)Marshal.GetObjectForIUnknown(factoryPtr);
+            factory = (IClassFactory)Marshal.GetObjectForIUnknown(factoryPtr);
             Marshal.Release(factoryPtr);
 
             var commandId = typeof(IExplorerCommand).GUID;
             // Zero for the outer pointer means no aggregation.
             Marshal.ThrowExceptionForHR(factory.CreateInstance(0, ref commandId, out var commandPtr));
-            var command = (IExplorerCommand)Marshal.GetObjectForIUnknown(commandPtr);
+            command = (IExplorerCommand)Marshal.GetObjectForIUnknown(commandPtr);
             Marshal.Release(commandPtr);
 
-            var result = Describe(command, subCommands: true);
-            // The wrappers are released here, before the finally frees the library, so no object
-            // outlives the code it runs in.
-            Marshal.ReleaseComObject(command);
-            Marshal.ReleaseComObject(factory);
-            return result;
+            return Describe(command, subCommands: true);
         }
         finally
         {
+            // The wrappers are released here, before the library is freed, so no object outlives
+            // the code it runs in, even when a step failed.
+            if (command is not null) Marshal.ReleaseComObject(command);
+            if (factory is not null) Marshal.ReleaseComObject(factory);
             Environment.SetEnvironmentVariable(KeyVariable, previous);
             NativeLibrary.Free(library);
         }
@@ -105,13 +107,17 @@ internal static class ExplorerCommandProbe
         {
             var slot = new IExplorerCommand[1];
             // One command per call; the loop ends on S_FALSE (1) or any other non-S_OK result, or
-            // when nothing was fetched.
-            while (enumeration.Next(1, slot, out var fetched) == 0 && fetched == 1)
+            // when nothing was fetched. Each child and the enumerator are released even when a
+            // child's Describe throws.
+            try
             {
-                children.Add(Describe(slot[0], subCommands: false));
-                Marshal.ReleaseComObject(slot[0]);
+                while (enumeration.Next(1, slot, out var fetched) == 0 && fetched == 1)
+                {
+                    try { children.Add(Describe(slot[0], subCommands: false)); }
+                    finally { Marshal.ReleaseComObject(slot[0]); }
+                }
             }
-            Marshal.ReleaseComObject(enumeration);
+            finally { Marshal.ReleaseComObject(enumeration); }
         }
 
         return new Command(title, icon, flags, state, children);

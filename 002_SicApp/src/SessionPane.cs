@@ -1731,6 +1731,7 @@ internal sealed class SessionPane : Grid, IAsyncDisposable
 		}
 		catch (Exception error) when (error is System.IO.IOException or ObjectDisposedException or InvalidOperationException)
 		{
+			if (IsRunning) SetStatus(PaneStatus.Running, "Running");
 			return !IsRunning;
 		}
 		if (!exited && IsRunning) SetStatus(PaneStatus.Running, "Running");

@@ -151,7 +151,8 @@ internal sealed record StartupOptions(
     {
         if (!SmokeTest || ReportPath is null) return;
         // Appends one line per stage with a round-trip UTC timestamp, so earlier stages from the
-        // same run stay in the file.
+        // same run stay in the file; the report's folder is created first, as WriteReport does.
+        Directory.CreateDirectory(Path.GetDirectoryName(ReportPath)!);
         File.AppendAllText(ReportPath + ".trace", $"{DateTimeOffset.UtcNow:O} {stage}{Environment.NewLine}");
     }
 
@@ -235,12 +236,17 @@ internal static class Program
                 var firstChanceLog = options.ReportPath + ".firstchance";
                 // Logs every thrown exception, including those caught later, together with the
                 // stack at the throw. The inner catch stops a failed write from raising a further
-                // exception out of the handler.
+                // exception out of the handler, and the flag stops that write's own exceptions from
+                // entering the handler again.
+                var writing = new ThreadLocal<bool>();
                 AppDomain.CurrentDomain.FirstChanceException += (_, args) =>
                 {
+                    if (writing.Value) return;
+                    writing.Value = true;
                     try { File.AppendAllText(firstChanceLog, $"{DateTimeOffset.UtcNow:O} {args.Exception}{Environment.NewLine}"
                         + $"--- managed stack at throw ---{Environment.NewLine}{Environment.StackTrace}{Environment.NewLine}{Environment.NewLine}"); }
                     catch (Exception) { }
+                    finally { writing.Value = false; }
                 };
             }
             // The trace stages bracket each native step, so a process that dies here shows its

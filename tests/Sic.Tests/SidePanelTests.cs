@@ -101,6 +101,8 @@ public class SidePanelTests
         Assert.Equal(5, replaced[0].Panes.Count);
         Assert.Equal(["a", "b", "c"], TabGroups.Put(replaced, Group("c", 2)).Select(group => group.Id));
         Assert.Equal(["b"], TabGroups.Remove(replaced, "a").Select(group => group.Id));
+        var unfiled = new SavedTab("u", "u", [new SavedPane("u0", "shell", "PowerShell", null!), new SavedPane("u1", "shell", "PowerShell", @"C:\work\app")]);
+        Assert.True(TabGroups.Shown(unfiled, null, @"C:\work", []));
     }
 
     [Fact]

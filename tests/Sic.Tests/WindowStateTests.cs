@@ -73,6 +73,8 @@ public class WindowStateTests
         var script = System.Text.Encoding.Unicode.GetString(Convert.FromBase64String(request.Arguments[^1]));
         Assert.Contains("'resume' '0199a213-81c0-7800-8aa1-bbab2a035a53' '--cd'", script);
         Assert.Throws<ArgumentException>(() => AgentLaunchBuilder.Build("pwsh.exe", codex, @"C:\work", resumeId: "--last"));
+        var quoted = AgentLaunchBuilder.Build("pwsh.exe", codex, "C:\\Ann\u2019s work");
+        Assert.Contains("Set-Location -LiteralPath 'C:\\Ann\u2019\u2019s work';", System.Text.Encoding.Unicode.GetString(Convert.FromBase64String(quoted.Arguments[^1])));
     }
 
     [Fact]

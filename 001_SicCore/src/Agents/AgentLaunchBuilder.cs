@@ -154,7 +154,8 @@ public static class AgentLaunchBuilder
     public static string OpenCodeVersionCheck(string executable) => "$sicVersion = & { $ErrorActionPreference = 'Continue'; ((& " + Literal(executable) + " '--version' 2>&1 | ForEach-Object { if ($_ -is [System.Management.Automation.ErrorRecord]) { $_.Exception.Message } else { $_ } }) | Out-String).Trim() }; $sicFound = $sicVersion -match '(\\d+)\\.\\d+\\.\\d+'; if ($sicFound) { $sicVersion = $Matches[0] }; if (-not $sicFound -or [int]$Matches[1] -lt 2) { Write-Host ('SicTerm needs OpenCode 2.0 or later, and ' + " + Literal(executable) + " + ' (' + $(foreach ($sicCommand in @(Get-Command -Name " + Literal(executable) + " -ErrorAction SilentlyContinue | Select-Object -First 1)) { if ($sicCommand -is [System.Management.Automation.AliasInfo]) { $sicCommand.Definition } else { $sicCommand.Path } }) + ') reports: ' + $sicVersion); Write-Host 'SicTerm starts OpenCode with --standalone, so its server runs in this pane; versions before 2.0 do not have it.'; Write-Host 'OpenCode 2.0 is the npm package @opencode/cli, not opencode-ai: npm install -g --allow-scripts=@opencode/cli @opencode/cli@latest'; exit 1 };";
 
     /// <summary>
-    /// Doubles each single quote inside a single-quoted PowerShell string, so it's becomes 'it''s'.
+    /// Doubles each single quote inside a single-quoted PowerShell string, so it's becomes 'it''s';
+    /// PowerShell also ends such a string at a typographic quote (‘ ’ ‚ ‛), so those are doubled too.
     /// </summary>
-    private static string Literal(string value) => "'" + value.Replace("'", "''", StringComparison.Ordinal) + "'";
+    private static string Literal(string value) => "'" + System.Text.RegularExpressions.Regex.Replace(value, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
 }

@@ -249,7 +249,7 @@ public sealed class HistoryIndexer(ConversationCatalog catalog, long fullTextLim
                 // Every started parse must queue its result before CompleteAdding, because the
                 // consumer's loop ends only after that call.
                 try { await Task.WhenAll(parses).ConfigureAwait(false); } catch (OperationCanceledException) { }
-                results.CompleteAdding();
+                finally { results.CompleteAdding(); }
             }
         }
 

@@ -79,7 +79,7 @@ public static class TabGroups
         // Each filter passes if any single pane satisfies it, so one matching member keeps the
         // whole group visible.
         if (agentFilter is not null && !group.Panes.Any(pane => pane.AgentId == agentFilter)) return false;
-        if (scopeFolder is not null && !group.Panes.Any(pane => pane.WorkingDirectory.Length > 0 && FolderMarks.IsUnder(scopeFolder, pane.WorkingDirectory))) return false;
+        if (scopeFolder is not null && !group.Panes.Any(pane => pane.WorkingDirectory is { Length: > 0 } directory && FolderMarks.IsUnder(scopeFolder, directory))) return false;
         // A "shell" pane always counts as visible. The group is hidden only when every pane's
         // agent is in hiddenAgents.
         return group.Panes.Any(pane => pane.AgentId == "shell" || !hiddenAgents.Contains(pane.AgentId));

@@ -128,10 +128,7 @@ public sealed class KittyGraphicsSplitter
                     var start = rest.IndexOf(ApcStart);
                     if (start >= 0)
                     {
-                        var end = start > 0 && rest[start - 1] == Escape
-                            ? start - 1
-                            : start;
-                        output.Write(rest[..end]);
+                        output.Write(rest[..start]);
                         offset += start + ApcStart.Length;
                         _state = State.ApcIntroducer;
                     }
@@ -153,6 +150,8 @@ public sealed class KittyGraphicsSplitter
                 case State.Escape:
                     if (remaining[offset] == Escape)
                     {
+                        // The held ESC was ordinary output; the new one is held in its place.
+                        output.Write(stackalloc byte[] { Escape });
                         offset++;
                     }
                     else if (remaining[offset] == (byte)'_')

@@ -28,14 +28,15 @@ public static class PathPaste
             return "''";
         }
         // char.IsLetterOrDigit also accepts non-ASCII letters, so such names stay unquoted. A
-        // space forces quoting: C:\My Docs becomes 'C:\My Docs', and it's becomes 'it''s'.
+        // space forces quoting: C:\My Docs becomes 'C:\My Docs', and it's becomes 'it''s'. PowerShell
+        // also ends a quoted word at a typographic quote (‘ ’ ‚ ‛), so those are doubled too.
         if (text.All(character =>
                 char.IsLetterOrDigit(character) ||
                 character is '-' or '.' or '/' or ':' or '\\' or '_' or '~'))
         {
             return text;
         }
-        return "'" + text.Replace("'", "''", System.StringComparison.Ordinal) + "'";
+        return "'" + System.Text.RegularExpressions.Regex.Replace(text, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
     }
 
     /// <summary>
