@@ -181,10 +181,10 @@ public sealed class PresenceTracker(string agentId, bool selected = true)
             if (!IsSelected && _typed && !reportedEnd) _attention = true;
             // With a report or title in charge, the turn is measured up to now; otherwise it ends
             // at the last output, when the screen went quiet.
-            var que = _reported is not null || _titleWorking is not null ? now : _lastOutput ?? now;
+            var quietAt = _reported is not null || _titleWorking is not null ? now : _lastOutput ?? now;
             var turnEnded = reportedEnd
                 ? _reported == ProgramState.Blocked || _inputSinceRest
-                : _inputSinceRest && _lastInput is { } input && que - input >= MinimumTurn;
+                : _inputSinceRest && _lastInput is { } input && quietAt - input >= MinimumTurn;
             if (turnEnded && !_ended && !IsSelected && agentId != "shell") TurnsEnded++;
             _inputSinceRest = false;
         }

@@ -192,7 +192,7 @@ public static partial class ClaudeStatusLine {
 			layers.Add(Path.Combine(workingDirectory, ".claude", "settings.json"));
 			layers.Add(Path.Combine(workingDirectory, ".claude", "settings.local.json"));
 		}
-		JsonObject? res = null;
+		JsonObject? winning = null;
 		foreach (string layer in layers) {
 			try {
 				if (!File.Exists(layer)) continue;
@@ -200,13 +200,13 @@ public static partial class ClaudeStatusLine {
 				// leaves the earlier choice in place.
 				if (JsonNode.Parse(File.ReadAllText(layer),
 					documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true })
-					is JsonObject doc && doc["statusLine"] is JsonObject line) res = line;
+					is JsonObject doc && doc["statusLine"] is JsonObject line) winning = line;
 			} catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) {
 			}
 		}
 		// The command and own-command checks apply only to the winning layer: if it fails them the
 		// result is null, and earlier layers are not consulted again.
-		if (res is not { } chosen) return null;
+		if (winning is not { } chosen) return null;
 		string? command = CommandOf(chosen);
 		return command != null && !IsSicsOwn(command) ? chosen : null;
 	}

@@ -62,7 +62,7 @@ public sealed class AppPreferences
     public string Theme { get; set; } = "sic-dark";
     public bool PanelOpen { get; set; } = true;
     public string ActivePanel { get; set; } = "sessions";
-    public int PanelWidth { get; set; } = 320;
+    public int PanelWidth { get; set; } = PanelLayout.DefaultWidth;
     public string CloseAndMinimize { get; set; } = "tray"; // "tray" | "exit"
     public bool AlwaysExitCleanly { get; set; } = true;
     public bool ResumeAllOnLaunch { get; set; }

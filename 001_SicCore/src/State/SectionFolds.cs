@@ -64,7 +64,7 @@ public static class SectionFolds
                 !PinnedFolders.Contains(kept, key.Substring(RootPrefix.Length)) ||
             key.StartsWith(TabsPrefix, StringComparison.OrdinalIgnoreCase) &&
                 !PinnedFolders.Contains(kept, key.Substring(TabsPrefix.Length)) &&
-                !string.Equals(key.Substring(TabsPrefix.Length), "scratch", StringComparison.OrdinalIgnoreCase));
+                !string.Equals(key.Substring(TabsPrefix.Length), Workspaces.ScratchId, StringComparison.OrdinalIgnoreCase));
         return result;
     }
 
