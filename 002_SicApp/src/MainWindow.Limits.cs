@@ -36,7 +36,7 @@ internal sealed partial class MainWindow
     private readonly Dictionary<string, string> _rollouts = [];
 
     /// <summary>The status-line program Claude runs, shipped beside the executable.</summary>
-    private static string StatusLineProgram => Path.Combine(AppContext.BaseDirectory, "SicTermStatusLine.exe");
+    private static string StatusLineProgram => Path.Combine(AppContext.BaseDirectory, ClaudeStatusLine.ExecutableName);
 
     private void StartWatching()
     {

@@ -1167,7 +1167,7 @@ internal sealed class SessionPane : Grid, IAsyncDisposable
 		{
 			Environment = new Dictionary<string, string>(request.Environment ?? new Dictionary<string, string>())
 			{
-				["SICTERM_PANE"] = Descriptor.AgentId == "claude" ? Descriptor.Id : null!,
+				[PaneOrigin.PaneVariable] = Descriptor.AgentId == "claude" ? Descriptor.Id : null!,
 			},
 		};
 		try

@@ -21,6 +21,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Web.WebView2.Core;
+using Sic.Core.Appearance;
 using Sic.Core.State;
 using Sic.Core.Terminals;
 
@@ -621,7 +622,7 @@ internal sealed partial class TerminalView : Grid, IAsyncDisposable
         await WaitForPageAsync();
         // The same fixed color is used for the active search match and the accent, while other
         // matches use the palette's selection color.
-        var accent = Css("009DC1");
+        var accent = Css(ThemeCatalog.TerminalAccent);
         // Only the theme comes from the static palette; fonts, cursor, scrollback, copy and image
         // settings come from preferences, with cursor style normalized and scrollback clamped
         // first.
