@@ -27,7 +27,7 @@ public static class OpenCodeContext
     /// <summary>Returns context use, or <see langword="null" /> while OpenCode has no assistant token report.</summary>
     public static ContextReading? Read(AgentDefinition agent, string sessionId, DateTimeOffset readAt)
     {
-        var path = Path.Combine(agent.HistoryDirectory, "opencode.db");
+        var path = Path.Combine(agent.HistoryDirectory, OpenCodeHistoryReader.DatabaseName);
         if (!File.Exists(path)) return null;
         using var connection = SqliteHistory.OpenReadOnly(path);
         var columns = SqliteHistory.Columns(connection, "session_v2");

@@ -131,7 +131,7 @@ public static class ConversationGroups
                  : (ConversationGroup.Earlier, "earlier", "Earlier", null);
         }
         (ConversationGroup, string, string, string?) FolderBucket(string root) => listed.Count > 0 && Listed(root) < 0 // under none of the listed roots
-            ? (ConversationGroup.Folder, "folder:", "Scratch", "")
+            ? (ConversationGroup.Folder, "folder:", Workspaces.ScratchName, "")
             : (ConversationGroup.Folder, "folder:" + root, root.Length == 0 ? UnknownFolderLabel : Leaf(root), root);
 
         // With ranked set, the incoming order stands. Otherwise conversations sort by title or by

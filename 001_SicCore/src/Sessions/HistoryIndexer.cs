@@ -78,7 +78,7 @@ public sealed class HistoryIndexer(ConversationCatalog catalog, long fullTextLim
                 if (agent.Id is "hermes" or "opencode")
                 {
                     var hermes = agent.Id == "hermes";
-                    var databasePath = Path.Combine(agent.HistoryDirectory, hermes ? "state.db" : "opencode.db");
+                    var databasePath = Path.Combine(agent.HistoryDirectory, hermes ? "state.db" : OpenCodeHistoryReader.DatabaseName);
                     // The batch is disposed here without a commit, so nothing is written for this
                     // agent.
                     if (!File.Exists(databasePath)) continue;
