@@ -127,7 +127,7 @@ internal static class ExplorerCommandProbe
     // for a different subject (so a stale registration can be told apart from none at all).
     internal static bool? PackageSignedBy(string directory, string subject)
     {
-        var path = Path.Combine(directory, "SicTerm.Identity.msix");
+        var path = Path.Combine(directory, Sic.Core.Shell.ExplorerMenu.PackageFileName);
         if (!File.Exists(path)) return null;
         try
         {

@@ -47,7 +47,7 @@ internal static class ExplorerMenuRegistration
         var directory = Path.GetDirectoryName(executablePath)!;
         // The identity package counts only when it is signed by the publisher it names.
         return ExplorerCommandProbe.PackageSignedBy(directory, ExplorerMenu.PackagePublisher) == true &&
-               File.Exists(Path.Combine(directory, "SicExplorerCommand.dll"));
+               File.Exists(Path.Combine(directory, ExplorerMenu.CommandFileName));
     }
 
     internal static async Task<Result> RegisterAsync(
@@ -311,7 +311,7 @@ internal static class ExplorerMenuRegistration
     private static IEnumerable<AgentDefinition> AgentsOfThisUser()
     {
         var appData = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SuperIntelligentChat");
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StartupOptions.DataFolderName);
         // A missing or unreadable settings file, or null Agents, gives an empty stored list, so
         // the built-in agents still appear after merging.
         IList<AgentDefinition> stored;
@@ -341,7 +341,7 @@ internal static class ExplorerMenuRegistration
     /// </summary>
     private static AgentIconCache InstalledIconCache() => new(Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "SuperIntelligentChat", "agent-icons"));
+        StartupOptions.DataFolderName, "agent-icons"));
 
     private static async Task RegisterPackageAsync(string executablePath)
     {
@@ -353,7 +353,7 @@ internal static class ExplorerMenuRegistration
         // the directory itself.
         var options = new AddPackageOptions { ExternalLocationUri = new(directory + Path.DirectorySeparatorChar) };
         var result = await deployment.AddPackageByUriAsync(
-            new(Path.Combine(directory, "SicTerm.Identity.msix")), options);
+            new(Path.Combine(directory, ExplorerMenu.PackageFileName)), options);
         var error = result.ExtendedErrorCode;
         // A nonzero HResult becomes an exception that RegisterAsync catches to fall back to
         // classic mode.
