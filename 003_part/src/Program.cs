@@ -3,9 +3,9 @@
  */
 using Sic.Core.Limits;
 
-var home = System.Environment.GetFolderPath(
+var localAppData = System.Environment.GetFolderPath(
     System.Environment.SpecialFolder.LocalApplicationData);
-var sicDataDir = System.IO.Path.Combine(home, "SuperIntelligentChat");
+var sicDataDir = System.IO.Path.Combine(localAppData, "SuperIntelligentChat");
 
 // A top-level return sets the process exit code.
 return ClaudeStatusLine.Run(
